@@ -1,0 +1,3 @@
+namespace Hive.IsvXRay.Core;
+
+public sealed record DecompiledCode(string ModulePath, string TypeName, string MethodName, string Code);
