@@ -58,4 +58,9 @@ namespace Dynamics.AX.Application
         public decimal QtyWork;
         public int WorkStatus;
     }
+
+    public static class WHSWorkStatus
+    {
+        public const int Closed = 4;
+    }
 }
