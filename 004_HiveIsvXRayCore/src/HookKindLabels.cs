@@ -13,8 +13,8 @@ public static class HookKindLabels
     {
         HookKind.ChainOfCommand       => "coc",
         HookKind.Extension            => "extension",
-        HookKind.PostHandler          => "post",
-        HookKind.PreHandler           => "pre",
+        HookKind.PostEvent            => "post",
+        HookKind.PreEvent             => "pre",
         HookKind.Delegate             => "delegate",
         HookKind.TableEvent           => "table-event",
         HookKind.FormEvent            => "form-event",

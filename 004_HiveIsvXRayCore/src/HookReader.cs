@@ -156,13 +156,13 @@ public static partial class HookReader
         return null;
     }
 
-    [GeneratedRegex(@"^(?<type>\w+)\.\$(?<member>\w+)_(?<when>Pre|Post)Delegate = .*" + Handler)]
+    [GeneratedRegex(@"^(?<type>\w+)\.\$(?<member>\w+)_(?<when>Pre|Post)Delegate = .*?" + Handler)]
     private static partial Regex PrePostDelegate();
 
-    [GeneratedRegex(@"^(?<type>\w+)\.\$static\$_(?<member>\w+) = .*Delegate\.Combine.*" + Handler)]
+    [GeneratedRegex(@"^(?<type>\w+)\.\$static\$_(?<member>\w+) = .*Delegate\.Combine.*?" + Handler)]
     private static partial Regex StaticDelegate();
 
-    [GeneratedRegex(@"^(?<type>\w+)\.\$?(?<member>\w+) = .*Delegate\.Combine.*" + Handler)]
+    [GeneratedRegex(@"^(?<type>\w+)\.\$?(?<member>\w+) = .*Delegate\.Combine.*?" + Handler)]
     private static partial Regex InstanceDelegate();
 
     /// <summary>

@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using ICSharpCode.Decompiler.DebugInfo;
+using SequencePoint = ICSharpCode.Decompiler.DebugInfo.SequencePoint;
 
 namespace Hive.IsvXRay.Core;
 

@@ -346,7 +346,7 @@ public sealed class MainViewModel : ObservableBase
         // last readable row and never the unsupported one.
         shownRow = row;
         CodeTitle = method is null ? type : $"{type}::{method}";
-        CodeLanguage language = ShowXpp ? CodeLanguage.XPlusPlus : CodeLanguage.CSharp;
+        CodeLanguage language = ShowXpp ? CodeLanguage.Xpp : CodeLanguage.CSharp;
         var code = await RunAsync($"Decompiling {CodeTitle}", () => inspector.Show(row.Package, type, method, language));
         // Null means RunAsync caught a failure and left its message in Status, so that message is
         // shown as a comment in the code pane.

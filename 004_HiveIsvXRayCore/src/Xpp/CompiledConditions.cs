@@ -176,7 +176,7 @@ namespace Hive.IsvXRay.Core.Xpp
             // A conditional nested in the later arm becomes an else-if chain; when its own IL
             // check fails it falls back to a single store of the whole nested conditional.
             Statement otherwise = whenSecond is ConditionalExpression nested
-                ? Branches(nested, instructions, target, store) ?? new BlockStatement { store(whenSecond) }
+                ? (Statement?)Branches(nested, instructions, target, store) ?? new BlockStatement { store(whenSecond) }
                 : new BlockStatement { store(whenSecond) };
 
             return new IfElseStatement(condition, new BlockStatement { store(whenFirst) }, otherwise);

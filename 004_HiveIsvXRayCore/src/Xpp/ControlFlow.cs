@@ -582,7 +582,7 @@ internal static class ControlFlow
         }
         var fallback = Trim(rest!, exit);
         // A `break` that leaves an enclosing loop would leave the switch instead.
-        if (sections.Append((new List<Expression>(), fallback)).Any(g => g.Body.Any(BreaksOutOfLoop)))
+        if (sections.Append((Values: new List<Expression>(), Body: fallback)).Any(g => g.Body.Any(BreaksOutOfLoop)))
             return false;
 
         // The subject is cloned, because the original is still part of the `if` that is about to

@@ -169,7 +169,7 @@ public static partial class XppReconstructor
             {
                 // Copy the elements first, since detaching them mutates the initializer
                 // collection.
-                var values = initializer.Elements.ToList();
+                var values = initializer.ToList();
                 // Remove before appending so the spread values end up last, in their original
                 // order.
                 candidate.Remove();

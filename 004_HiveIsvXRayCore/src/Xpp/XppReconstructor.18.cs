@@ -65,7 +65,7 @@ public static partial class XppReconstructor
         return null;
     }
 
-    internal static bool IsStatic(InvocationExpression call, string type, string member)
+    internal static bool IsStatic(this InvocationExpression call, string type, string member)
         => call.Target is MemberReferenceExpression { Target: TypeReferenceExpression t } m
            && m.MemberName == member && TypeName(t.Type) == type;
 
@@ -86,7 +86,7 @@ public static partial class XppReconstructor
         return expression;
     }
 
-    internal static Expression Unwrap(Expression expression)
+    internal static Expression Unwrap(this Expression expression)
     {
         while (true)
         {
@@ -191,7 +191,7 @@ public static partial class XppReconstructor
 
     internal static Expression Call(string function, params string[] names)
         => new InvocationExpression(new IdentifierExpression(function), names.Select(n => (Expression)new IdentifierExpression(n)));
-    static string? ClassName(Expression e, ref fn context)   // class name from a catalogued literal or from classStr(X)
+    static string? ClassName(Expression e, ref MacroScope context)   // class name from a catalogued literal or from classStr(X)
     {
         // A string literal counts as a class name only if the catalog lists it with the Class
         // kind. Any other literal returns null.
@@ -208,7 +208,7 @@ public static partial class XppReconstructor
         if (string.IsNullOrEmpty(name) || name is "?" or "Object" or "object" or "Common") return null;
         return name;
     }
-    static string? VersionDefine(Expression e, ref fs context)  // name of a Version define whose value equals the integer literal
+    static string? VersionDefine(Expression e, ref MacroScope context)  // name of a Version define whose value equals the integer literal
         => e is PrimitiveExpression { Value: int or long } lit
             ? context.defines.FirstOrDefault(d => d.Item1.Contains("Version", StringComparison.OrdinalIgnoreCase) && d.Item2 == lit.Value.ToString()).Item1
             : null;
@@ -216,7 +216,7 @@ public static partial class XppReconstructor
     /// <summary>
     /// Items that are not plain identifiers become null and never equal a list entry.
     /// </summary>
-    static (string Name, int Count)? MatchingList(IEnumerable<Expression> items, ref fs context)   // longest list whose entries lead the identifiers
+    static (string Name, int Count)? MatchingList(IEnumerable<Expression> items, ref MacroScope context)   // longest list whose entries lead the identifiers
     {
         var names = items.Select(i => i is IdentifierExpression id ? id.Identifier : null).ToList();
         // The list entries must equal the leading identifiers in order, ignoring case. Among the

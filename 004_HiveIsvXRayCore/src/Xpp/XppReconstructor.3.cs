@@ -39,7 +39,7 @@ public static partial class XppReconstructor
         RemovePrePostGlue(body);
         CleanJumps(body);
         TryCatchBlocks(body);
-        ChangeCompanyBlocks(body, early: false);
+        ChangeCompanyBlocks(body, usings: false);
         NextCalls(body, method.Parameters.Count);
         SwitchSubjects(body);
         MapTableAssignments(body);
@@ -95,7 +95,7 @@ public static partial class XppReconstructor
         Increments(body);
         // The early change-company form runs last, after every other pass has settled the body it
         // wraps.
-        ChangeCompanyBlocks(body, early: true);
+        ChangeCompanyBlocks(body, usings: true);
     }
 
     /// <summary>
@@ -110,7 +110,7 @@ public static partial class XppReconstructor
         // wins; each survivor is detached so it can be placed in the single new section.
         var attributes = method.Attributes
             .SelectMany(section => section.Attributes)
-            .Where(attribute => !attribute.Type.IsNull)
+            .Where(attribute => attribute.Type is not null)
             .DistinctBy(attribute => attribute.Type.ToString())
             .Select(attribute => attribute.Detach())
             .ToList();
