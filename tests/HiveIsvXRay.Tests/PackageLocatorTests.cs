@@ -60,6 +60,28 @@ public class PackageLocatorTests
         }
     }
 
+    [Fact]
+    public void A_package_in_a_folder_of_another_name_is_named_by_its_assembly()
+    {
+        var root = Directory.CreateTempSubdirectory("isvxray-renamed-").FullName;
+        try
+        {
+            var bin = Directory.CreateDirectory(Path.Combine(root, "Renamed", "bin")).FullName;
+            foreach (var file in new[] { "Dynamics.AX.Fenvilor.dll", "Dynamics.AX.Fenvilor.netmodule" })
+            {
+                File.Copy(Path.Combine(Samples.Root, "Fenvilor", "bin", file), Path.Combine(bin, file));
+            }
+
+            var package = Assert.Single(PackageLocator.Discover([root]));
+
+            Assert.Equal(("Fenvilor", "10.0.1942.17", bin), (package.Name, package.Version, package.BinPath));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
     private static string Error(string pathOrName)
         => Assert.Throws<IsvXRayException>(() => PackageLocator.Resolve(pathOrName, [Samples.Root])).Message;
 }
