@@ -104,9 +104,9 @@ public static partial class XppReconstructor
     /// <summary>Turns literal first arguments of dataSource, controlName and actionPaneControlEnabled calls into formDataSourceStr/formControlStr calls on the form named in the attributes or class declaration, else the element's interaction form, else the longest form name found in the method or element name. A dataSource literal without exactly one form in the attributes becomes identifierStr.</summary>
     private static void FormStrings(BlockStatement body, string attributes, string? classDeclaration, MetadataCatalog? catalog, string? element, string? method)
     {
-        var forms = FormAttributes(attributes);
+        var forms = FormElementNames(attributes);
         // Forms named in the attributes take precedence over those in the class declaration.
-        var anchors = forms.Count > 0 ? forms : FormAttributes(classDeclaration);
+        var anchors = forms.Count > 0 ? forms : FormElementNames(classDeclaration);
         var refs = body.Descendants.OfType<InvocationExpression>().Where(c => c.Target is MemberReferenceExpression { MemberName: "dataSource" or "controlName" or "actionPaneControlEnabled" } && c.Arguments.Count >= 1 && c.Arguments.First() is PrimitiveExpression { Value: string ds } && ds.Length > 0 && ds.All(ch => char.IsLetterOrDigit(ch) || ch == '_')).ToList();
         if (refs.Count == 0)
         {

@@ -47,7 +47,7 @@ public static partial class XppReconstructor
             // ssrsReportStr.
             if (dotted.Success && catalog.Kinds(dotted.Groups[1].Value).HasFlag(ElementKinds.Report))
             {
-                literal.ReplaceWith(Intrinsic("ssrsReportStr", [dotted.Groups[1].Value, dotted.Groups[2].Value]));
+                literal.ReplaceWith(Call("ssrsReportStr", [dotted.Groups[1].Value, dotted.Groups[2].Value]));
                 continue;
             }
 
@@ -63,7 +63,7 @@ public static partial class XppReconstructor
                 MetadataMethod? instance = catalog.Method(holder, value);
                 if (instance is not null)
                 {
-                    literal.ReplaceWith(Intrinsic(instance.IsStatic ? "staticMethodStr" : "methodStr", [holder, value]));
+                    literal.ReplaceWith(Call(instance.IsStatic ? "staticMethodStr" : "methodStr", [holder, value]));
                     continue;
                 }
             }
@@ -79,16 +79,16 @@ public static partial class XppReconstructor
                 // it.
                 Expression? macro = (member.MemberName, full.Arguments.TakeWhile(a => a != literal).Count()) switch
                 {
-                    ("addField" or "addFieldValue", 0) when kinds.HasFlag(ElementKinds.Edt) => Intrinsic("extendedTypeStr", [value]),
-                    ("addField" or "addFieldValue", 0) when kinds.HasFlag(ElementKinds.Enum) || enums.IsEnum(value) => Intrinsic("enumStr", [value]),
-                    ("getArg" or "existsArg" or "addLookupMethod", 0) => Intrinsic("identifierStr", [value]),
-                    ("setRangeValue", 0) when kinds.HasFlag(ElementKinds.Table) => Intrinsic("tableStr", [value]),
-                    ("parmMethodName", 0) when owner is not null && catalog.Method(owner, value) is not null => Intrinsic("methodStr", [owner, value]),
-                    ("getDialogField", 1) when Classname(full.Arguments.First()) is { } target && catalog.Method(target, value) is not null => Intrinsic("methodStr", [target, value]),
-                    ("registerOverrideMethod", 0) when Classname(member.Target) is { } target => Intrinsic("methodStr", [target, value]),
-                    ("registerOverrideMethod", 1) when full.Arguments.First() is not PrimitiveExpression && Classname(full.Arguments.ElementAtOrDefault(2)) is { } target && catalog.Method(target, value) is not null => Intrinsic("methodStr", [target, value]),
+                    ("addField" or "addFieldValue", 0) when kinds.HasFlag(ElementKinds.Edt) => Call("extendedTypeStr", [value]),
+                    ("addField" or "addFieldValue", 0) when kinds.HasFlag(ElementKinds.Enum) || enums.IsEnum(value) => Call("enumStr", [value]),
+                    ("getArg" or "existsArg" or "addLookupMethod", 0) => Call("identifierStr", [value]),
+                    ("setRangeValue", 0) when kinds.HasFlag(ElementKinds.Table) => Call("tableStr", [value]),
+                    ("parmMethodName", 0) when owner is not null && catalog.Method(owner, value) is not null => Call("methodStr", [owner, value]),
+                    ("getDialogField", 1) when ResolvedTypeName(full.Arguments.First()) is { } target && catalog.Method(target, value) is not null => Call("methodStr", [target, value]),
+                    ("registerOverrideMethod", 0) when ResolvedTypeName(member.Target) is { } target => Call("methodStr", [target, value]),
+                    ("registerOverrideMethod", 1) when full.Arguments.First() is not PrimitiveExpression && ResolvedTypeName(full.Arguments.ElementAtOrDefault(2)) is { } target && catalog.Method(target, value) is not null => Call("methodStr", [target, value]),
                     ("cacheAddMethod", 0) when member.Target is IdentifierExpression { Identifier: var pool } && pool.EndsWith("_ds", StringComparison.Ordinal) &&
-                        catalog.Kinds(pool[..^3]).HasFlag(ElementKinds.Table) && catalog.Method(pool[..^3], value) is not null => Intrinsic("tableMethodStr", [pool[..^3], value]),
+                        catalog.Kinds(pool[..^3]).HasFlag(ElementKinds.Table) && catalog.Method(pool[..^3], value) is not null => Call("tableMethodStr", [pool[..^3], value]),
                     _ => null
                 };
                 if (macro is not null)

@@ -18,11 +18,6 @@ public static partial class XppReconstructor {
         public List<(string, List<string>)> lists;
     }
 
-    static int? OrderKey(VariableDeclarationStatement d) => LocalIndex(d);   // IL slot order is source order
-    static Expression Intrinsic(string function, string[] names) => Call(function, names);
-    static string? Classname(Expression? e) => e is null ? null : ResolvedTypeName(e);
-    static List<string> FormAttributes(string? text) => FormElementNames(text ?? string.Empty);
-
     internal static InvocationExpression Invoke(this Expression target, params Expression[] arguments)
         => new(target, arguments);
 

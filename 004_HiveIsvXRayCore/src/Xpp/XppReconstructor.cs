@@ -90,8 +90,8 @@ public static partial class XppReconstructor {
     /// <summary>Orders the run of declarations opening the body by each one's <see cref="OrderKey"/>, provided every one has a key, the declarations whose initializers call keep their relative order, and no initializer would then name a run local declared after it.</summary>
     static void DeclarationOrder(BlockStatement body) {
         var declarations = body.Statements.TakeWhile(s => s is VariableDeclarationStatement).Cast<VariableDeclarationStatement>().ToList();
-        if (declarations.Count < 2 || declarations.Any(d => OrderKey(d) is null)) return;
-        var ordered = declarations.OrderBy(d => OrderKey(d)).ToList();
+        if (declarations.Count < 2 || declarations.Any(d => LocalIndex(d) is null)) return;
+        var ordered = declarations.OrderBy(d => LocalIndex(d)).ToList();
         bool Calls(VariableDeclarationStatement d) => d.Variables.Any(v => v.Initializer?.Descendants.OfType<InvocationExpression>().Any() == true);
         // The reorder is dropped when nothing would move, or when moving would change the relative
         // order of initializers that call something, since those calls may have side effects that
