@@ -270,6 +270,11 @@ public sealed class MainViewModel : ObservableBase
             Packages.Add(new PackageRow(p));
         }
         Raise(nameof(HasRoots));
+        // The failure's message stays in Status rather than a count of the emptied list.
+        if (found is null)
+        {
+            return;
+        }
         Status = Roots.Count == 0
             ? "Add a package folder (File > Add Package Folder) or open the sample packages (Help)."
             : $"{Packages.Count} packages with compiled X++ in {Roots.Count} folder{(Roots.Count == 1 ? "" : "s")}";
@@ -294,7 +299,10 @@ public sealed class MainViewModel : ObservableBase
         // The summary counts distinct package names, so several hooks from one package count once.
         // Example: 5 rows from 2 packages give "2 packages hook X (5 hooks)".
         int packageCount = WhoHooksRows.Select(r => r.PackageName).Distinct().Count();
-        WhoHooksSummary = WhoHooksRows.Count == 0
+        // A failure shows its message, which RunAsync left in Status, not "No package hooks".
+        WhoHooksSummary = hits is null
+            ? Status
+            : WhoHooksRows.Count == 0
             ? $"No package hooks {target}."
             : $"{packageCount} package{(packageCount == 1 ? "" : "s")} hook {target} ({WhoHooksRows.Count} hook{(WhoHooksRows.Count == 1 ? "" : "s")})";
         Status = WhoHooksSummary;
@@ -325,6 +333,10 @@ public sealed class MainViewModel : ObservableBase
         foreach (var h in hooks ?? Array.Empty<Hook>())
         {
             PackageHookRows.Add(new HookRow(package, h));
+        }
+        if (hooks is null)
+        {
+            return;
         }
         Status = $"{package.Name} {package.Version}: {PackageHookRows.Count} hooks";
     }
