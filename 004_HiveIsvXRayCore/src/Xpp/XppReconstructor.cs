@@ -87,7 +87,7 @@ public static partial class XppReconstructor {
         }
     }
 
-    /// <summary>Orders the run of declarations opening the body by each one's <see cref="OrderKey"/>, provided every one has a key, the declarations whose initializers call keep their relative order, and no initializer would then name a run local declared after it.</summary>
+    /// <summary>Orders the run of declarations opening the body by each one's <see cref="LocalIndex"/>, provided every one has a key, the declarations whose initializers call keep their relative order, and no initializer would then name a run local declared after it.</summary>
     static void DeclarationOrder(BlockStatement body) {
         var declarations = body.Statements.TakeWhile(s => s is VariableDeclarationStatement).Cast<VariableDeclarationStatement>().ToList();
         if (declarations.Count < 2 || declarations.Any(d => LocalIndex(d) is null)) return;
