@@ -183,7 +183,7 @@ public static class PackageLocator
             }
             return null;
         }
-        catch (BadImageFormatException)
+        catch (Exception exception) when (exception is BadImageFormatException or UnauthorizedAccessException or IOException)
         {
             return null;
         }

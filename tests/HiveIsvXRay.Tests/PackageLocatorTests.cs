@@ -82,6 +82,29 @@ public class PackageLocatorTests
         }
     }
 
+    [Fact]
+    public void A_locked_assembly_gives_version_unknown()
+    {
+        var root = Directory.CreateTempSubdirectory("isvxray-locked-").FullName;
+        try
+        {
+            var bin = Directory.CreateDirectory(Path.Combine(root, "Fenvilor", "bin")).FullName;
+            foreach (var file in new[] { "Dynamics.AX.Fenvilor.dll", "Dynamics.AX.Fenvilor.netmodule" })
+            {
+                File.Copy(Path.Combine(Samples.Root, "Fenvilor", "bin", file), Path.Combine(bin, file));
+            }
+
+            using (File.Open(Path.Combine(bin, "Dynamics.AX.Fenvilor.dll"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Equal("unknown", Assert.Single(PackageLocator.Discover([root])).Version);
+            }
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
     private static string Error(string pathOrName)
         => Assert.Throws<IsvXRayException>(() => PackageLocator.Resolve(pathOrName, [Samples.Root])).Message;
 }

@@ -819,7 +819,7 @@ internal static class ControlFlow
         return trimmed;
     }
 
-    // Copies the body into the section: jumps to the exit become `break`, and a body that does not end in a jump gets one.
+    // Copies the body into the section: jumps to the exit become `break`, unless a loop or switch of their own would take that `break`, and a body that does not end in a jump gets one.
     private static void AddBody(SwitchSection section, List<Statement> statements, string? exit)
     {
         foreach (var statement in statements)
@@ -827,7 +827,7 @@ internal static class ControlFlow
             // Cloned, because the statements are taken from the original `if`s, which are still in
             // the tree at this point.
             var body = (Statement)statement.Clone();
-            foreach (var goTo in body.DescendantsAndSelf.OfType<GotoStatement>().Where(g => g.Label == exit).ToList())
+            foreach (var goTo in body.DescendantsAndSelf.OfType<GotoStatement>().Where(g => g.Label == exit && !g.Ancestors.TakeWhile(a => a != body).Any(a => a is WhileStatement or DoWhileStatement or ForStatement or ForeachStatement or SwitchStatement)).ToList())
                 goTo.ReplaceWith(new BreakStatement());
             section.Statements.Add(body);
         }

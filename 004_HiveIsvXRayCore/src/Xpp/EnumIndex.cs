@@ -87,7 +87,7 @@ public sealed class EnumIndex
         {
             var directory = Path.GetDirectoryName(path)!;
             Directory.CreateDirectory(directory);
-            var lines = enums.SelectMany(e => e.Value.Select(m => $"E\t{e.Key}\t{m.Key}\t{m.Value}"))
+            var lines = enums.SelectMany(e => e.Value.Select(m => $"E\t{e.Key}\t{m.Key.ToString(System.Globalization.CultureInfo.InvariantCulture)}\t{m.Value}"))
                 .Concat(fieldEnums.Select(f => $"F\t{f.Key}\t{f.Value}"))
                 .Concat(tables.Select(t => $"T\t{t}"))
                 .Concat(protectedMethods.Select(m => $"P\t{m}"))

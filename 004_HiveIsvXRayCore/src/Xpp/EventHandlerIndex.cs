@@ -42,7 +42,7 @@ public sealed class EventHandlerIndex
                         }
                     }
                 }
-                catch (System.Xml.XmlException) { /* malformed bin file — skip it */ }
+                catch (Exception ex) when (ex is System.Xml.XmlException or IOException or UnauthorizedAccessException) { /* malformed or unreadable bin file — skip it */ }
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -86,7 +86,7 @@ public static partial class XppReconstructor
             IEnumerable<Expression> sources = body.Descendants.OfType<AssignmentExpression>()
                 .Where(a => a.Operator == AssignmentOperatorType.Assign
                     && (a.Left is IdentifierExpression id && id.Identifier == variable.Name
-                        || a.Left is MemberReferenceExpression && MemberOnDeclaration(declaringType, variable.Name)))
+                        || a.Left is MemberReferenceExpression { MemberName: var member } && member == variable.Name && MemberOnDeclaration(declaringType, variable.Name)))
                 .Select(a => a.Right).Concat(variable.Initializer is { } i ? [i] : []);
             List<string> sourceTables = sources.Select(s => TypeOf(s, types, members, catalog)).OfType<string>().ToList();
             List<string> localTables = body.Descendants.OfType<IdentifierExpression>()

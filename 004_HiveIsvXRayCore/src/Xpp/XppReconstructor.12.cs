@@ -115,10 +115,10 @@ public static partial class XppReconstructor
 
         if (anchors.Count == 0 && catalog is not null)
         {
-            var form = catalog.InteractionForm(element);
+            var form = element is null ? null : catalog.InteractionForm(element);
             // The method name is searched before the element name, taking the longest form word in
             // each. The first name that yields a form wins.
-            anchors = form is not null ? [form] : new[] { method, element }.Select(n => Words(n!).Where(w => catalog.Kinds(w).HasFlag(ElementKinds.Form)).MaxBy(w => w.Length)).OfType<string>().Take(1).ToList();
+            anchors = form is not null ? [form] : new[] { method, element }.OfType<string>().Select(n => Words(n).Where(w => catalog.Kinds(w).HasFlag(ElementKinds.Form)).MaxBy(w => w.Length)).OfType<string>().Take(1).ToList();
         }
 
         foreach (var call in refs)

@@ -62,7 +62,7 @@ public static partial class XppReconstructor
             });
         // Synthetic instrumentation flags: `if ($flag$Method_123)` are never Xpp
         body.Descendants.OfType<IfElseStatement>().ToList()
-            .Where(i => i.Condition is UnaryOperatorExpression { Expression: IdentifierExpression { Identifier: { } x } } && x.StartsWith("$flag$", StringComparison.Ordinal))
+            .Where(i => i.Condition is IdentifierExpression { Identifier: { } x } && x.StartsWith("$flag$", StringComparison.Ordinal))
             .ToList()
             .ForEach(i => i.Remove());
         // Runtime-compiler boilerplate: __InitStaticFields()/__InitMember() calls and
@@ -77,7 +77,12 @@ public static partial class XppReconstructor
         body.Descendants.OfType<UsingStatement>().ToList()
             .Where(u => u.ResourceAcquisition is InvocationExpression i && IsStatic(i, "ReflectionCallHelper", "DisposableInitExtDesignETWEvent"))
             .ToList()
-            .ForEach(u => u.Remove());
+            .ForEach(u =>
+            {
+                // Only the using goes; the statements it wraps move out in front of it, in order.
+                if (u.Parent is not BlockStatement stmts || u.EmbeddedStatement is not BlockStatement inner) { u.ReplaceWith(u.EmbeddedStatement.Detach()); return; }
+                foreach (var s in inner.Statements.ToList()) { s.Remove(); stmts.Statements.InsertBefore(u, s); } u.Remove();
+            });
         // try { ... } finally { } -> ...
         body.Descendants.OfType<TryCatchStatement>().ToList()
             .Where(t => t.Parent is BlockStatement && t.CatchClauses.Count == 0 && t.FinallyBlock is { Statements.Count: 0 })

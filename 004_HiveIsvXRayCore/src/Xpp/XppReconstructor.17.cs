@@ -45,8 +45,7 @@ public static partial class XppReconstructor
             }
             // An impure initializer may only move if it is evaluated once, so it needs exactly one
             // use.
-            if (uses.Count != 1) continue;
-            if (decl.NextSibling is Statement next && next.Descendants.Contains(uses[0]))
+            if (uses.Count == 1 && decl.NextSibling is Statement next && next.Descendants.Contains(uses[0]))
             {
                 // Detach moves the original initializer node instead of copying it, which is
                 // allowed only here: there is exactly one use and it sits in the very next

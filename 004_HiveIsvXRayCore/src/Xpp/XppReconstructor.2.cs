@@ -129,7 +129,9 @@ public static partial class XppReconstructor
             }
 
             // The closure allocation is removed only after its member references have been
-            // rewritten, because those references are found by the closure variable's name.
+            // rewritten, because those references are found by the closure variable's name. When
+            // it is the insertion point, the statement after it takes that place.
+            if (insertionPoint == closure) insertionPoint = closure.NextSibling as Statement;
             closure.Remove();
         }
 

@@ -204,7 +204,7 @@ public static partial class XppReconstructor {
     private static Expression? AsBoolean(Expression value) => value switch {
         PrimitiveExpression { Value: 0 } or PrimitiveExpression { Value: false } => new PrimitiveExpression(false),
         PrimitiveExpression { Value: 1 } or PrimitiveExpression { Value: true } => new PrimitiveExpression(true),
-        ConditionalExpression { TrueExpression: PrimitiveExpression { Value: 1 }, FalseExpression: PrimitiveExpression { Value: 0 } } c => c.Condition.Detach(),
+        ConditionalExpression { TrueExpression: PrimitiveExpression { Value: 1 }, FalseExpression: PrimitiveExpression { Value: 0 } } c => c.Condition.Clone(),
         ParenthesizedExpression p => AsBoolean(p.Expression),
         _ => null,
     };

@@ -92,7 +92,7 @@ public static partial class XppReconstructor {
         var declarations = body.Statements.TakeWhile(s => s is VariableDeclarationStatement).Cast<VariableDeclarationStatement>().ToList();
         if (declarations.Count < 2 || declarations.Any(d => LocalIndex(d) is null)) return;
         var ordered = declarations.OrderBy(d => LocalIndex(d)).ToList();
-        bool Calls(VariableDeclarationStatement d) => d.Variables.Any(v => v.Initializer?.Descendants.OfType<InvocationExpression>().Any() == true);
+        bool Calls(VariableDeclarationStatement d) => d.Variables.Any(v => v.Initializer?.DescendantsAndSelf.OfType<InvocationExpression>().Any() == true);
         // The reorder is dropped when nothing would move, or when moving would change the relative
         // order of initializers that call something, since those calls may have side effects that
         // depend on running in source order.
