@@ -827,7 +827,7 @@ internal static class ControlFlow
             // Cloned, because the statements are taken from the original `if`s, which are still in
             // the tree at this point.
             var body = (Statement)statement.Clone();
-            foreach (var goTo in body.DescendantsAndSelf.OfType<GotoStatement>().Where(g => g.Label == exit && !g.Ancestors.TakeWhile(a => a != body).Any(a => a is WhileStatement or DoWhileStatement or ForStatement or ForeachStatement or SwitchStatement)).ToList())
+            foreach (var goTo in body.DescendantsAndSelf.OfType<GotoStatement>().Where(g => g.Label == exit && !g.Ancestors.Any(a => a is WhileStatement or DoWhileStatement or ForStatement or ForeachStatement or SwitchStatement)).ToList())
                 goTo.ReplaceWith(new BreakStatement());
             section.Statements.Add(body);
         }

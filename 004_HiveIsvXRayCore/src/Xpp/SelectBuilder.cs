@@ -114,15 +114,15 @@ internal static class SelectBuilder
                     parts[initializer.Name] = expression;
                     continue;
                 }
-                // A local used by the query parts that follow is moved above the clause, so it stays
-                // declared where the clause is printed.
+                // A local used by the query parts that follow is moved above the clause and its
+                // CrossCompany guard, so it stays declared where the clause is printed.
                 var adopted = statements.Skip(i + 1).TakeWhile(IsQueryNode).Any(next =>
                     next.Descendants.OfType<IdentifierExpression>().Any(id => id.Identifier == initializer.Name));
                 if (adopted)
                 {
                     used.Remove(statement);
                     part.Remove();
-                    ((BlockStatement)statements[start].Parent!).Statements.InsertBefore(statements[start], part);
+                    ((BlockStatement)used[0].Parent!).Statements.InsertBefore(used[0], part);
                     continue;
                 }
             }
