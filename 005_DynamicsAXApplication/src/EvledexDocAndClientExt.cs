@@ -29,8 +29,7 @@ namespace Dynamics.AX.Application
     {
         public static void enqueue(string _documentType, string _documentId, string _account)
         {
-            // An empty document number raises an error; with the empty id used by the sales form
-            // this always happens.
+            // An empty document number raises an error.
             if (_documentId.Length == 0)
             {
                 Info.error("Document " + _documentType + " for " + _account + " has no number.");
@@ -51,7 +50,8 @@ namespace Dynamics.AX.Application
         /// </param>
         public static void SalesTable_OnInitialized(System.Object _sender, System.Object _e)
         {
-            EvledexDocQueue.enqueue("Confirmation", "", "");
+            SalesTable salesTable = (SalesTable)((FormRun)_sender).dataSource("SalesTable").cursor();
+            EvledexDocQueue.enqueue("Confirmation", salesTable.SalesId, salesTable.CustAccount);
         }
     }
 }

@@ -13,6 +13,19 @@ namespace Dynamics.AX.Application
         public void setReturnValue(object value) { }
     }
 
+    public class FormRun
+    {
+        public FormDataSource dataSource(string name) => new FormDataSource();
+    }
+
+    public class FormDataSource
+    {
+        /// <summary>
+        /// Each call returns a new plain record, so casting it to a table type throws.
+        /// </summary>
+        public Common cursor() => new Common();
+    }
+
     public static class Info
     {
         public static void warning(string text) { }

@@ -71,7 +71,7 @@ public class CodeTests : IClassFixture<Samples>
 
         Assert.Equal(2, hits.Count);
         Assert.All(hits, h => Assert.EndsWith("Dynamics.AX.EvledexDoc.netmodule", h.ModulePath));
-        Assert.Contains(hits, h => h.Line.Trim() == "EvledexDocQueue.enqueue(\"Confirmation\", \"\", \"\");");
+        Assert.Contains(hits, h => h.Line.Trim() == "EvledexDocQueue.enqueue(\"Confirmation\", salesTable.SalesId, salesTable.CustAccount);");
     }
 
     [Fact]
