@@ -66,11 +66,7 @@ public class PackageLocatorTests
         var root = Directory.CreateTempSubdirectory("isvxray-renamed-").FullName;
         try
         {
-            var bin = Directory.CreateDirectory(Path.Combine(root, "Renamed", "bin")).FullName;
-            foreach (var file in new[] { "Dynamics.AX.Fenvilor.dll", "Dynamics.AX.Fenvilor.netmodule" })
-            {
-                File.Copy(Path.Combine(Samples.Root, "Fenvilor", "bin", file), Path.Combine(bin, file));
-            }
+            var bin = CopyFenvilor(root, "Renamed");
 
             var package = Assert.Single(PackageLocator.Discover([root]));
 
@@ -88,11 +84,7 @@ public class PackageLocatorTests
         var root = Directory.CreateTempSubdirectory("isvxray-locked-").FullName;
         try
         {
-            var bin = Directory.CreateDirectory(Path.Combine(root, "Fenvilor", "bin")).FullName;
-            foreach (var file in new[] { "Dynamics.AX.Fenvilor.dll", "Dynamics.AX.Fenvilor.netmodule" })
-            {
-                File.Copy(Path.Combine(Samples.Root, "Fenvilor", "bin", file), Path.Combine(bin, file));
-            }
+            var bin = CopyFenvilor(root, "Fenvilor");
 
             using (File.Open(Path.Combine(bin, "Dynamics.AX.Fenvilor.dll"), FileMode.Open, FileAccess.Read, FileShare.None))
             {
@@ -103,6 +95,17 @@ public class PackageLocatorTests
         {
             Directory.Delete(root, recursive: true);
         }
+    }
+
+    // The Fenvilor assembly and code module, copied to <root>/<folder>/bin; returns that bin.
+    private static string CopyFenvilor(string root, string folder)
+    {
+        var bin = Directory.CreateDirectory(Path.Combine(root, folder, "bin")).FullName;
+        foreach (var file in new[] { "Dynamics.AX.Fenvilor.dll", "Dynamics.AX.Fenvilor.netmodule" })
+        {
+            File.Copy(Path.Combine(Samples.Root, "Fenvilor", "bin", file), Path.Combine(bin, file));
+        }
+        return bin;
     }
 
     private static string Error(string pathOrName)
