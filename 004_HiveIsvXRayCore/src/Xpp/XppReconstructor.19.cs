@@ -58,7 +58,7 @@ public static partial class XppReconstructor {
     static string? TypeOf(Expression e, Dictionary<string, string> types, Dictionary<string, string> members, MetadataCatalog catalog)
         => KnownType(e, types, members, catalog) is { } type && catalog.Kinds(type) != ElementKinds.None ? type : null;
 
-    /// <summary>Whether the local is its declaring element's own name: writes to members then count for it.</summary>
+    /// <summary>Whether the local is its declaring element's own name: writes to a member of that name then count for it.</summary>
     static bool MemberOnDeclaration(string declaringType, string name)
         => string.Equals(declaringType, name, StringComparison.OrdinalIgnoreCase);
 
