@@ -10,12 +10,12 @@ using ICSharpCode.Decompiler.Util;
 namespace Hive.IsvXRay.Core.Xpp;
 
 /// <summary>
-/// W-36a: syntactic clean-up passes over the reconstructed syntax tree of an X++ method.
+/// Syntactic clean-up passes over the reconstructed syntax tree of an X++ method.
 /// </summary>
 public static partial class XppReconstructor
 {
     /// <summary>
-    /// W-36a entry: marks the last value-returning <c>return</c> with the single local that is declared once
+    /// Marks the last value-returning <c>return</c> with the single local that is declared once
     /// and never read. This only happens when the returned expression maps to decompiled code whose line is
     /// known and is not the first one, and when at least two distinct source lines follow it.
     /// </summary>
@@ -46,7 +46,7 @@ public static partial class XppReconstructor
         ret.AddAnnotation(new ReturnedLocal(storedOnce[0]));
     }
 
-    /// <summary>W-36a consumer: on a marked return, <c>return expr;</c> -> <c>local = expr; return local;</c>, with
+    /// <summary>On a return marked by <see cref="ReturnedLocals"/>, <c>return expr;</c> -> <c>local = expr; return local;</c>, with
     /// <c>local</c> declared with the method's return type after the body's leading declarations. Returns that
     /// already return a plain identifier are left alone.</summary>
     static void ReturnThroughLocals(MethodDeclaration method, BlockStatement body)
@@ -74,7 +74,7 @@ public static partial class XppReconstructor
         }
     }
 
-    /// <summary>W-36a: drop the trailing literal <c>0</c> of a call to a kernel function whose last optional argument
+    /// <summary>Drops the trailing literal <c>0</c> of a call to a kernel function whose last optional argument
     /// defaults to it, when the call passes exactly as many arguments as listed in <see cref="KernelOptionalLast"/>.</summary>
     static void KernelDefaults(BlockStatement body)
     {
@@ -84,7 +84,7 @@ public static partial class XppReconstructor
             call.Arguments.Last().Remove();
     }
 
-    /// <summary>W-36a: <c>!A ? x : y</c> and <c>a != b ? x : y</c> -> the same conditional with the condition negated and
+    /// <summary><c>!A ? x : y</c> and <c>a != b ? x : y</c> -> the same conditional with the condition negated and
     /// the arms swapped.</summary>
     static void PositiveTernaries(BlockStatement body)
     {
@@ -102,7 +102,7 @@ public static partial class XppReconstructor
         }
     }
 
-    /// <summary>W-36a: compound `X += 1` -> `X++` and `X -= 1` -> `X--`. Statement position only: the `+`/`-`
+    /// <summary>Compound `X += 1` -> `X++` and `X -= 1` -> `X--`. Statement position only: the `+`/`-`
     /// expression forms read the value and keep it.</summary>
     static void Increments(BlockStatement body)
     {
@@ -112,7 +112,7 @@ public static partial class XppReconstructor
                 a.Left.Detach());
     }
 
-    /// <summary>W-36a bench Allow #6: <c>X x = default</c> -> <c>X x;</c>, where the initializer is the default of the declared
+    /// <summary><c>X x = default</c> -> <c>X x;</c>, where the initializer is the default of the declared
     /// type, or an enum member <c>T::m</c> whose member is the enum's value 0 -- unless the initializer was written on its own
     /// compilation line.</summary>
     static void DefaultInitializers(BlockStatement body, IReadOnlyList<(int StartLine, int EndLine)>? lines, EnumIndex enums)

@@ -7,14 +7,14 @@ namespace Hive.IsvXRay.Core.Xpp;
 
 public static partial class XppReconstructor
 {
-    // -- lokalne zmienne i literały ----------------------------------------------
+    // -- local variables and literals ----------------------------------------------
 
     /// <summary>
-    /// Sprawia, że logika szkieletu czyta się jak X++:
-    /// typy zmiennych lokalnych z przypisań i z użyć jako tabeli;
-    /// literały enumu zamiast surowych liczb (<c>dbr == 1</c> -> <c>dbr == NoYes::Yes</c>);
-    /// <c>fieldNum(Tabela, Pole)</c> zamiast numerów pól systemowych;
-    /// <c>rekord.TableId</c> zamiast <c>tableNum(X)</c>; <c>true</c>/<c>false</c> dla pól typu Boolean.
+    /// Makes the skeleton's logic read like X++:
+    /// local variable types from assignments and from uses as a table;
+    /// enum literals instead of raw numbers (<c>dbr == 1</c> -> <c>dbr == NoYes::Yes</c>);
+    /// <c>fieldNum(Table, Field)</c> instead of system field numbers;
+    /// <c>record.TableId</c> instead of <c>tableNum(X)</c>; <c>true</c>/<c>false</c> for Boolean fields.
     /// </summary>
     private static void LocalTypes(MethodDeclaration method, BlockStatement body, MetadataCatalog catalog, EnumIndex enums, string declaringType, string classDeclaration)
     {
@@ -48,7 +48,7 @@ public static partial class XppReconstructor
             foreach (VariableInitializer v in decl.Variables)
                 types.TryAdd(v.Name, decl.Type.ToString());
 
-        // zmienne wartościowe (int/str/date/real): typ z przypisań w ciele
+        // value variables (int/str/date/real): type from the assignments in the body
         foreach (var decl in body.Descendants.OfType<VariableDeclarationStatement>().ToList())
         {
             // Only single-variable declarations of a value type are retyped; Boolean is left alone
@@ -73,7 +73,7 @@ public static partial class XppReconstructor
                 decl.Type = Declared(srcTypes[0]!);
         }
 
-        // zmienne-tabele: typ z użyć zmiennej jako tabeli, zgodny z przypisaniami
+        // table variables: type from the variable's uses as a table, consistent with the assignments
         foreach (VariableDeclarationStatement decl in body.Descendants.OfType<VariableDeclarationStatement>().ToList())
         {
             if (decl.Variables.Count != 1
@@ -100,12 +100,12 @@ public static partial class XppReconstructor
                 decl.Type = Declared(localTables[0]);
         }
 
-        // literały enumu przy polach rekordów: rekord.Pole == 1 -> rekord.Pole == Enum::Wartość
+        // enum literals on record fields: record.Field == 1 -> record.Field == Enum::Value
         foreach (PrimitiveExpression expr in body.Descendants.OfType<PrimitiveExpression>().Where(p => p.Value is int).ToList())
         {
             AstNode? parent = expr.Parent;
-            // Only a literal on the right of == or != counts here, so rekord.Pole == 1 is handled
-            // but 1 == rekord.Pole is not.
+            // Only a literal on the right of == or != counts here, so record.Field == 1 is handled
+            // but 1 == record.Field is not.
             Expression? owner = parent is BinaryOperatorExpression { Operator: BinaryOperatorType.Equality or BinaryOperatorType.InEquality } comparison && comparison.Right == expr ? comparison.Left
                 : parent is AssignmentExpression { Operator: AssignmentOperatorType.Assign } assignment && assignment.Right == expr ? assignment.Left : null;
             // A member that is being called is a method, not a field, and has no field type to
@@ -124,12 +124,12 @@ public static partial class XppReconstructor
             }
         }
 
-        // literały enumu przy zmiennych: zmienna == 1 -> zmienna == Enum::Wartość
+        // enum literals on variables: variable == 1 -> variable == Enum::Value
         foreach (PrimitiveExpression expr in body.Descendants.OfType<PrimitiveExpression>().Where(p => p.Value is int).ToList())
         {
             AstNode? parent = expr.Parent;
             // Unlike the field case, variables are matched on either side of the comparison, so 1
-            // == zmienna also becomes Enum::Wartość.
+            // == variable also becomes Enum::Value.
             Expression? owner = parent is BinaryOperatorExpression { Operator: BinaryOperatorType.Equality or BinaryOperatorType.InEquality } comparison ? (comparison.Right == expr ? comparison.Left : comparison.Right)
                 : parent is AssignmentExpression { Operator: AssignmentOperatorType.Assign } assignment && assignment.Right == expr ? assignment.Left : null;
             if (owner is IdentifierExpression && KnownType(owner, types, members, catalog) is { } ownerType)
@@ -140,7 +140,7 @@ public static partial class XppReconstructor
             }
         }
 
-        // literały enumu w ustawieniach pól zapytania select
+        // enum literals in a select query's field settings
         foreach (InvocationExpression call in body.Descendants.OfType<InvocationExpression>()
             .Where(c => c.Annotation<SelectClause>()?.Settings is { Count: > 0 }).ToList())
         {
@@ -164,7 +164,7 @@ public static partial class XppReconstructor
             }
         }
 
-        // numery pól systemowych w zapytaniach -> fieldNum(Tabela, Pole)
+        // system field numbers in queries -> fieldNum(Table, Field)
         foreach (InvocationExpression call in body.Descendants.OfType<InvocationExpression>().ToList())
         {
             if (call.Target is not MemberReferenceExpression member)
@@ -192,7 +192,7 @@ public static partial class XppReconstructor
             }
         }
 
-        // tableNum(X) obok pól RecId/DataAreaId jednego rekordu -> rekord.TableId
+        // tableNum(X) next to the RecId/DataAreaId fields of one record -> record.TableId
         foreach (InvocationExpression call in body.Descendants.OfType<InvocationExpression>()
             .Where(c => c.Target is IdentifierExpression { Identifier: "tableNum" } && c.Arguments.Count == 1 && c.Arguments.First() is IdentifierExpression).ToList())
         {
@@ -215,7 +215,7 @@ public static partial class XppReconstructor
             }
         }
 
-        // 0/1 przypisane polu typu Boolean -> false/true
+        // 0/1 assigned to a Boolean field -> false/true
         foreach (AssignmentExpression assignment in body.Descendants.OfType<AssignmentExpression>().ToList())
         {
             // Only plain assignments of 0 or 1 are candidates; any other integer cannot be a
