@@ -119,7 +119,7 @@ public sealed class RuntimeMetadata
             .Select(AttributeText).ToList();
         return new MetadataMethod(
             found.GetValueOrDefault("Name") as string ?? method,
-            found.GetValueOrDefault("Visibility") is short visibility ? visibility : (short)0,
+            found.GetValueOrDefault("Visibility") is short visibility ? visibility : XppReconstructor.XppVisibility.Public,
             Flag(found, "IsStatic"),
             Flag(found, "IsAbstract"),
             Flag(found, "IsFinal"),
@@ -299,10 +299,10 @@ public sealed class RuntimeMetadata
             // is then treated as unreadable.
             stream.ReadExactly(bytes);
             using var reader = new BinaryReader(new MemoryStream(bytes), Encoding.UTF8);
-            var type = reader.ReadInt16();
-            // Only a leading type in 135..212 is treated as an element record; anything else
-            // yields null without reading further.
-            return type is >= 135 and <= 212 ? Record(reader) : null;
+            var version = reader.ReadInt16();
+            // Only a leading format version in 135..212 is treated as an element record; anything
+            // else yields null without reading further.
+            return version is >= RuntimeMetadataSchema.MinimumVersion and <= RuntimeMetadataSchema.MaximumVersion ? Record(reader) : null;
         }
         catch (Exception exception)
             when (exception is IOException or UnauthorizedAccessException

@@ -491,7 +491,7 @@ internal static class SelectBuilder
     /// arguments are ordinary expressions, so they are printed like any other.</summary>
     private static InvocationExpression Marker(SelectClause clause, List<Expression> args)
     {
-        var marker = new InvocationExpression(new IdentifierExpression("__xpp_select"), args);
+        var marker = new InvocationExpression(new IdentifierExpression(XppReconstructor.SelectMarker), args);
         marker.AddAnnotation(clause);
         return marker;
     }

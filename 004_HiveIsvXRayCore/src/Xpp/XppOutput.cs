@@ -187,7 +187,7 @@ internal sealed class XppOutputVisitor : CSharpOutputVisitor
             return;
         }
         // Container literal `[value, ...]`.
-        if (invocationExpression.Target is IdentifierExpression { Identifier: "__xpp_container" })
+        if (invocationExpression.Target is IdentifierExpression { Identifier: XppReconstructor.ContainerMarker })
         {
             StartNode(invocationExpression);
             WriteCommaSeparatedListInBrackets(invocationExpression.Arguments);
@@ -343,7 +343,7 @@ internal sealed class XppOutputVisitor : CSharpOutputVisitor
     {
         // Both the `__xpp_select` target and a SelectClause annotation are required. A call with
         // only one of them prints as an ordinary invocation.
-        if (expression is not InvocationExpression { Target: IdentifierExpression { Identifier: "__xpp_select" } } invocation
+        if (expression is not InvocationExpression { Target: IdentifierExpression { Identifier: XppReconstructor.SelectMarker } } invocation
             || invocation.Annotation<SelectClause>() is not { } clause)
         {
             return null;
@@ -452,8 +452,8 @@ internal sealed class XppOutputVisitor : CSharpOutputVisitor
                 if (i > 0) WriteToken(",");
                 Space();
                 // `\u0001{n}` entries are expression fields (enum literals).
-                if (segment.Fields[i].StartsWith("\u0001", StringComparison.Ordinal))
-                    args[int.Parse(segment.Fields[i]["\u0001".Length..], CultureInfo.InvariantCulture)].AcceptVisitor(this);
+                if (segment.Fields[i].StartsWith(SelectBuilder.ValuePrefix, StringComparison.Ordinal))
+                    args[int.Parse(segment.Fields[i][SelectBuilder.ValuePrefix.Length..], CultureInfo.InvariantCulture)].AcceptVisitor(this);
                 else
                     WriteIdentifier(segment.Fields[i]);
             }
