@@ -325,7 +325,7 @@ public sealed partial class ModuleDecompiler
                 SplitNestedIfs(decompiler, lambda, lambdaDeclaration);
                 // Compiler-generated fields, whose names start with "<", are left out of the
                 // captured variables passed with the lambda.
-                locals.Add(new LocalFunction(display.Name, lambda.Name, lambdaDeclaration, [.. display.Fields.Where(f => !f.Name.StartsWith('<')).Select(f => (f.Name, XppReconstructor.XppTypeName(f.ReturnType)))]));
+                locals.Add(new LocalFunction(display.Name, lambda.Name, lambdaDeclaration, [.. display.Fields.Where(f => !f.Name.StartsWith('<')).Select(f => (f.Name, XppReconstructor.XppType(f.ReturnType)))]));
             }
         // Metadata is looked up only for top-level types; for nested types both the method and the
         // declaration are passed as null.

@@ -617,7 +617,7 @@ internal static class ControlFlow
             var uses = temporary.Parent!.Descendants.OfType<IdentifierExpression>().Where(i => i.Identifier == name).ToList();
             // The temporary is inlined only if it is read once or its value has no side effects,
             // so evaluating it again changes nothing.
-            if (uses.Count == 1 || XppReconstructor.IsPureExpression(initial))
+            if (uses.Count == 1 || XppReconstructor.IsPure(initial))
             {
                 foreach (var use in uses)
                     use.ReplaceWith(initial.Clone());

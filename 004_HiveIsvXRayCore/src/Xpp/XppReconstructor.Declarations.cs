@@ -60,8 +60,6 @@ public static partial class XppReconstructor
             .Select(f => $"{(f.IsStatic ? "static " : string.Empty)}{XppType(f.ReturnType)} {f.Name};")
             .ToList();
 
-    internal static string XppTypeName(IType type) => XppType(type);
-
     /// <summary>
     /// Lifts local functions and moves the declaration on top of each method body and replaces the references to previous location.
     /// </summary>
@@ -217,7 +215,7 @@ public static partial class XppReconstructor
     /// </summary>
     /// <param name="type"> Type reflection name</param>
     /// <returns>Mapped type name</returns>
-    private static string XppType(IType type) => type.FullName switch
+    internal static string XppType(IType type) => type.FullName switch
     {
         "System.String" => "str",
         "System.Boolean" => "boolean",

@@ -58,7 +58,7 @@ public static partial class XppReconstructor
 
             if (call is not null)
             {
-                lit.ReplaceWith(new IdentifierExpression(call).Invoke(new IdentifierExpression(name)));
+                lit.ReplaceWith(Call(call, name));
             }
         }
     }
@@ -96,7 +96,7 @@ public static partial class XppReconstructor
             };
             if (comparand is not null && IsDataSourceExpression(comparand))
             {
-                lit.ReplaceWith(new IdentifierExpression("dataEntityDataSourceStr").Invoke(new IdentifierExpression(source), new IdentifierExpression((string)lit.Value!)));
+                lit.ReplaceWith(Call("dataEntityDataSourceStr", source, (string)lit.Value!));
             }
         }
     }
@@ -130,12 +130,12 @@ public static partial class XppReconstructor
             // form never gets formDataSourceStr.
             if (member == "dataSource" && forms.Count != 1)
             {
-                lit.ReplaceWith(new IdentifierExpression("identifierStr").Invoke(new IdentifierExpression(name)));
+                lit.ReplaceWith(Call("identifierStr", name));
             }
             else if (anchors.Count == 1)
             {
                 // Rewriting happens only when exactly one form anchor is known.
-                lit.ReplaceWith(new IdentifierExpression(member == "dataSource" ? "formDataSourceStr" : "formControlStr").Invoke(new IdentifierExpression(anchors[0]), new IdentifierExpression(name)));
+                lit.ReplaceWith(Call(member == "dataSource" ? "formDataSourceStr" : "formControlStr", anchors[0], name));
             }
         }
     }

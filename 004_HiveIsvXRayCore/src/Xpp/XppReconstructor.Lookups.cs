@@ -18,9 +18,6 @@ public static partial class XppReconstructor {
         public List<(string, List<string>)> lists;
     }
 
-    internal static InvocationExpression Invoke(this Expression target, params Expression[] arguments)
-        => new(target, arguments);
-
     /// <summary>The element a method-name argument belongs to: a catalogued class/table/map named by a literal or by
     /// classStr/tableStr/classNum/tableNum, or the type the argument resolves to.</summary>
     static string? Receiver(Expression e, MetadataCatalog catalog) {

@@ -176,13 +176,9 @@ public static partial class XppReconstructor
             UnaryOperatorType.PostIncrement or UnaryOperatorType.PostDecrement) ||
         use.Parent is DirectionExpression;
     /// <summary>No calls (other than a label lookup with constant arguments), assignments, or object
-    /// creation in the expression. Conservative: unknown node kinds are impure, never fused.</summary>
-    internal static bool IsPureExpression(Expression e) => IsPure(e);
-
-    /// <summary>
-    /// Whatever node kind isn't listed here counts as impure, so it never gets copied.
-    /// </summary>
-    private static bool IsPure(Expression e) => e switch
+    /// creation in the expression. Conservative: whatever node kind isn't listed here counts as impure, so
+    /// it never gets copied or fused.</summary>
+    internal static bool IsPure(Expression e) => e switch
     {
         IdentifierExpression or PrimitiveExpression or ThisReferenceExpression or
             BaseReferenceExpression or NullReferenceExpression or TypeReferenceExpression => true,
