@@ -17,7 +17,7 @@ public static partial class HookReader
 
             foreach (var method in extension.Elements("Method"))
             {
-                var coc = method.Attribute("CoCRootFormName")?.Value ?? string.Empty;
+                var rootForm = method.Attribute("CoCRootFormName")?.Value ?? string.Empty;
                 var target = method.Attribute("ActualExtensionTarget")?.Value ?? string.Empty;
                 // Only the literal "True" in any case counts as static; a missing or other value
                 // means instance.
@@ -26,7 +26,7 @@ public static partial class HookReader
 
                 // The form name is prefixed only when it differs from the declared target, e.g.
                 // form "SalesTable" and target "SalesLine" give "SalesTable.SalesLine".
-                var callTarget = coc.Length > 0 && coc != declared ? coc + "." + declared : declared;
+                var callTarget = rootForm.Length > 0 && rootForm != declared ? rootForm + "." + declared : declared;
                 // DeclaredOn is set only when ActualExtensionTarget is present and differs from
                 // the declared target, which is what lets HookFilter retry against it.
                 hooks.Add(new Hook(HookKind.ChainOfCommand,
@@ -46,18 +46,18 @@ public static partial class HookReader
                 var target = extension.Attribute("ExtensionTargetName")?.Value ?? string.Empty;
                 var nested = extension.Attribute("ExtensionNestedTargetName")?.Value ?? string.Empty;
 
-                var declared = extension.Attribute("ExtensionTargetTypeId")?.Value ?? string.Empty;
+                var targetKind = extension.Attribute("ExtensionTargetTypeId")?.Value ?? string.Empty;
                 // The "TypeId" suffix is cut once, so "TableTypeId" becomes "Table", then
                 // lowercased to "table" for the note.
-                if (declared.EndsWith("TypeId", StringComparison.Ordinal))
-                    declared = declared[..^"TypeId".Length];
+                if (targetKind.EndsWith("TypeId", StringComparison.Ordinal))
+                    targetKind = targetKind[..^"TypeId".Length];
 
                 // A nested target name is appended with a dot; without one the target stands
                 // alone.
                 return new Hook(HookKind.Extension,
                     nested.Length > 0 ? target + "." + nested : target,
                     extension.Attribute("ExtensionClassName")?.Value ?? string.Empty,
-                    declared.ToLowerInvariant());
+                    targetKind.ToLowerInvariant());
             })
             .ToList();
 

@@ -162,10 +162,10 @@ public sealed partial class ModuleDecompiler
         var index = decompilers.FindIndex(d => d.Path.Equals(full, StringComparison.OrdinalIgnoreCase));
         if (index >= 0)
         {
-            var decompiler = decompilers[index];
+            var entry = decompilers[index];
             decompilers.RemoveAt(index);
-            decompilers.Insert(0, decompiler);
-            return decompiler.Decompiler;
+            decompilers.Insert(0, entry);
+            return entry.Decompiler;
         }
         var pdb = WindowsPdb.ForModule(full);
         var settings = new DecompilerSettings(LanguageVersion.Latest)
@@ -336,9 +336,9 @@ public sealed partial class ModuleDecompiler
 
     /// <summary>Runs <see cref="CompiledConditions"/> over the method's body together with its IL, where the method
     /// has both.</summary>
-    private static void SplitNestedIfs(CSharpDecompiler decompiler, ICSharpCode.Decompiler.TypeSystem.IMethod method, MethodDeclaration declaration)
+    private static void SplitNestedIfs(CSharpDecompiler decompiler, IMethod method, MethodDeclaration declaration)
     {
-        var module = ((ICSharpCode.Decompiler.TypeSystem.IModule)decompiler.TypeSystem.MainModule).MetadataFile!;
+        var module = decompiler.TypeSystem.MainModule.MetadataFile;
         // Methods without a body or without a metadata token are left unchanged.
         if (declaration.Body is not { } body || method.MetadataToken.IsNil) return;
         var relativeVirtualAddress = module.Metadata.GetMethodDefinition((MethodDefinitionHandle)method.MetadataToken).RelativeVirtualAddress;
@@ -357,8 +357,7 @@ public sealed partial class ModuleDecompiler
     private static string ContentKey(string modulePath)
     {
         using var stream = File.OpenRead(modulePath);
-        var combined = Convert.ToHexString(SHA256.HashData(stream))[..16].ToLowerInvariant() + "-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(EngineVersion + "/pdb-names/no-switch-expressions")))[..6].ToLowerInvariant();
-        return combined;
+        return Convert.ToHexString(SHA256.HashData(stream))[..16].ToLowerInvariant() + "-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(EngineVersion + "/pdb-names/no-switch-expressions")))[..6].ToLowerInvariant();
     }
 
     /// <summary>

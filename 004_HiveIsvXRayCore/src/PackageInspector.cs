@@ -141,17 +141,17 @@ public sealed class PackageInspector
             }
             else
             {
-                var method = language == CodeLanguage.Xpp
+                var decompiled = language == CodeLanguage.Xpp
                     ? Decompiler.ReconstructXpp(module, typeName, methodName!)
                     : Decompiler.DecompileMethod(module, typeName, methodName!);
                 // A null result means the type exists in this module but lacks the method; the
                 // flag turns the final error into a missing-method message.
-                if (method == null)
+                if (decompiled == null)
                 {
                     typeFound = true;
                     continue;
                 }
-                results.AddRange(method);
+                results.AddRange(decompiled);
             }
         }
         if (results.Count > 0)

@@ -17,17 +17,17 @@ namespace Hive.IsvXRay.Core;
 internal sealed class TolerantAssemblyResolver : IAssemblyResolver, IDisposable
 {
     private readonly IAssemblyResolver inner;
-    private readonly IReadOnlyDictionary<string, string>? resolved;
+    private readonly IReadOnlyDictionary<string, string>? packageAssemblies;
     private readonly List<MetadataFile> loaded = [];
 
     public TolerantAssemblyResolver(IAssemblyResolver inner,
         IReadOnlyDictionary<string, string>? packages = null)
     {
         this.inner = inner;
-        this.resolved = packages;
+        this.packageAssemblies = packages;
     }
 
-    public MetadataFile? Resolve(IAssemblyReference reference) => Try(delegate
+    public MetadataFile? Resolve(IAssemblyReference reference) => Try(() =>
     {
         // The inner resolver's answer is reopened first so that every file returned is one this
         // resolver disposes; the package table is only a fallback.
@@ -37,7 +37,7 @@ internal sealed class TolerantAssemblyResolver : IAssemblyResolver, IDisposable
             return file;
         }
         // Lookup uses the comparer of the dictionary passed in; a null table means no fallback.
-        if (resolved is null || !resolved.TryGetValue(reference.Name, out var path))
+        if (packageAssemblies is null || !packageAssemblies.TryGetValue(reference.Name, out var path))
         {
             return null;
         }

@@ -78,21 +78,21 @@ public sealed class WindowsPdb : IDebugInfoProvider
             return new(path, result);
         // The int32 at offset 24 of the header gives the size of the module-info records that
         // follow it; the loop walks only that range.
-        var namesSize = BinaryPrimitives.ReadInt32LittleEndian(info.AsSpan(24));
-        var directory = 64;
-        var end = Math.Min(info.Length, 64 + namesSize);
+        var moduleInfoSize = BinaryPrimitives.ReadInt32LittleEndian(info.AsSpan(24));
+        var record = 64;
+        var end = Math.Min(info.Length, 64 + moduleInfoSize);
         // Each module record has a 64-byte fixed part followed by two null-terminated names,
         // padded to a 4-byte boundary.
-        while (directory + 64 <= end)
+        while (record + 64 <= end)
         {
-            var stream = BinaryPrimitives.ReadUInt16LittleEndian(info.AsSpan(directory + 34));
-            var symbolBytes = BinaryPrimitives.ReadInt32LittleEndian(info.AsSpan(directory + 36));
-            var c13Bytes = BinaryPrimitives.ReadInt32LittleEndian(info.AsSpan(directory + 44));
-            var fileBytes = BinaryPrimitives.ReadInt32LittleEndian(info.AsSpan(directory + 40));
-            directory += 64;
-            directory = SkipString(info, SkipString(info, directory));
+            var stream = BinaryPrimitives.ReadUInt16LittleEndian(info.AsSpan(record + 34));
+            var symbolBytes = BinaryPrimitives.ReadInt32LittleEndian(info.AsSpan(record + 36));
+            var c13Bytes = BinaryPrimitives.ReadInt32LittleEndian(info.AsSpan(record + 44));
+            var fileBytes = BinaryPrimitives.ReadInt32LittleEndian(info.AsSpan(record + 40));
+            record += 64;
+            record = SkipString(info, SkipString(info, record));
             // Rounds up to a multiple of four, e.g. 101 becomes 104.
-            directory = directory + 3 & ~3;
+            record = record + 3 & ~3;
             // A stream index of 0xFFFF means the module has no stream; a symbol size of 4 or less
             // holds only the signature and no records.
             if (stream == ushort.MaxValue || symbolBytes <= 4)
@@ -130,7 +130,7 @@ public sealed class WindowsPdb : IDebugInfoProvider
                 var segment = BinaryPrimitives.ReadUInt16LittleEndian(c13[(data + 4)..]);
                 // The subsection header's segment and offset are matched against the procedure
                 // addresses the symbol stream recorded.
-                if (procedures.TryGetValue((segment, offset), out var nameOffset))
+                if (procedures.TryGetValue((segment, offset), out var methodToken))
                 {
                     var list = new List<(int, int)>();
                     for (var block = data + 12; block + 12 <= next;)
@@ -155,7 +155,7 @@ public sealed class WindowsPdb : IDebugInfoProvider
                     }
                     // A later subsection for the same method replaces the earlier list rather than
                     // merging with it.
-                    result[nameOffset] = list;
+                    result[methodToken] = list;
                 }
             }
             subsection = data + (size + 3 & ~3);
@@ -243,8 +243,8 @@ public sealed class WindowsPdb : IDebugInfoProvider
     }
 
     /// <summary>
-    /// Returns procedure addresses keyed by (segment, offset); despite its name, the value stored
-    /// is the int read from the record at data + 24, which also keys the locals table.
+    /// Returns procedure addresses keyed by (segment, offset); the value stored is the method token
+    /// read from the record at data + 24, which also keys the locals table.
     /// </summary>
     static Dictionary<(int Segment, int Offset), int> ReadSymbols(byte[] stream, int symbolBytes,
         Dictionary<int, Dictionary<int, string>> result)
@@ -287,12 +287,12 @@ public sealed class WindowsPdb : IDebugInfoProvider
                 // one more byte.
                 case SymGManProc or SymLManProc when data + 35 <= end:
                     {
-                        var offset = BinaryPrimitives.ReadInt32LittleEndian(stream.AsSpan(data + 24));
+                        var methodToken = BinaryPrimitives.ReadInt32LittleEndian(stream.AsSpan(data + 24));
                         procedures.TryAdd((BinaryPrimitives.ReadUInt16LittleEndian(stream.AsSpan(data + 32)),
-                            BinaryPrimitives.ReadInt32LittleEndian(stream.AsSpan(data + 28))), offset);
+                            BinaryPrimitives.ReadInt32LittleEndian(stream.AsSpan(data + 28))), methodToken);
                         // Procedures sharing a key share one table, so their slot names merge.
-                        if (!result.TryGetValue(offset, out var slots))
-                            result[offset] = slots = [];
+                        if (!result.TryGetValue(methodToken, out var slots))
+                            result[methodToken] = slots = [];
                         current = slots;
                         scopeDepth = 1;
                         break;

@@ -45,8 +45,8 @@ namespace Hive.IsvXRay.Core.Xpp
 
                 // Without an IL offset for the body the jumps cannot be compared, and a typeof in
                 // the condition also skips the split.
-                int body2 = Start(outer.TrueStatement) ?? -1;
-                if (body2 == -1 || outer.Condition.Descendants.OfType<TypeOfExpression>().Any())
+                int bodyStart = Start(outer.TrueStatement) ?? -1;
+                if (bodyStart == -1 || outer.Condition.Descendants.OfType<TypeOfExpression>().Any())
                     continue;
 
                 List<int> later = new();
@@ -56,7 +56,7 @@ namespace Hive.IsvXRay.Core.Xpp
                         continue;
                     // An operand whose false jump lands beyond the body start skips more than this
                     // body, which marks where one nested if ends and the next begins.
-                    if (Target(instructions.Value, exit) is { } target && target > body2)
+                    if (Target(instructions.Value, exit) is { } target && target > bodyStart)
                         later.Add(i);
                 }
                 if (later.Count == 0)
@@ -155,10 +155,10 @@ namespace Hive.IsvXRay.Core.Xpp
 
             // The arm whose IL starts first is the one the compiler emitted right after the
             // condition; its end is where the store or call following that arm should appear.
-            Expression inverted = first < second ? ternary.TrueExpression : ternary.FalseExpression;
+            Expression firstArm = first < second ? ternary.TrueExpression : ternary.FalseExpression;
             // Without a store or call right after the first arm, the conditional was a plain value
             // in the IL, so it is left as it stands.
-            if (End(inverted) is not { } negated || !StoresAfter(instructions, negated))
+            if (End(firstArm) is not { } firstArmEnd || !StoresAfter(instructions, firstArmEnd))
                 return null;
 
             Expression condition = Bare(ternary.Condition);

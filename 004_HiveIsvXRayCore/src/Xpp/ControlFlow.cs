@@ -40,15 +40,15 @@ internal static class ControlFlow
             {
                 if (test.Parent is not BlockStatement parent || test.NextSibling != null)
                     continue; // the `if` is the last thing in its block
-                if (test.TrueStatement is not BlockStatement then_ || test.FalseStatement is not BlockStatement otherwise)
+                if (test.TrueStatement is not BlockStatement then || test.FalseStatement is not BlockStatement otherwise)
                     continue;
-                if (then_.Statements.LastOrDefault() is not (ReturnStatement or ThrowStatement))
+                if (then.Statements.LastOrDefault() is not (ReturnStatement or ThrowStatement))
                     continue;
                 // A name the else declares that the branch declares too would be declared twice in the enclosing block.
-                if (Redeclares(otherwise, then_))
+                if (Redeclares(otherwise, then))
                     continue;
                 // Nor is the else moved where the lines say it was written apart from the branch.
-                if (WrittenElse(then_, otherwise, lines))
+                if (WrittenElse(then, otherwise, lines))
                     continue;
                 // The else's statements are copied into a list first, because removing them
                 // changes the collection being enumerated.
@@ -95,12 +95,12 @@ internal static class ControlFlow
         if (ends != null && ends.Count > 0)
         {
             // Taken as a list first, because each goto is replaced while the list is walked.
-            var removed = body.Descendants.OfType<GotoStatement>().Where(g => ends.Contains(g.Label ?? string.Empty)).ToList();
-            foreach (var jump in removed)
+            var jumps = body.Descendants.OfType<GotoStatement>().Where(g => ends.Contains(g.Label ?? string.Empty)).ToList();
+            foreach (var jump in jumps)
                 jump.ReplaceWith(new ReturnStatement());
             // Returns after this rewrite alone, so that the next pass starts from the changed
             // tree.
-            if (removed.Count > 0)
+            if (jumps.Count > 0)
                 return true;
         }
 
@@ -460,8 +460,8 @@ internal static class ControlFlow
                     deepest = nested;
                     chain.Add(nested.Condition);
                 }
-                if (deepest.TrueStatement is not BlockStatement alternative
-                    || alternative.Statements.LastOrDefault() is not GotoStatement jump)
+                if (deepest.TrueStatement is not BlockStatement branch
+                    || branch.Statements.LastOrDefault() is not GotoStatement jump)
                     continue;
                 var exit = statements.FindIndex(i + 1, s => s is LabelStatement l && l.Label == jump.Label);
                 // The label must exist later in this block, and there must be at least one
@@ -479,7 +479,7 @@ internal static class ControlFlow
                     s.Remove();
                     otherwise.Statements.Add(s);
                 }
-                test.ReplaceWith(new IfElseStatement(condition, alternative.Detach(), otherwise));
+                test.ReplaceWith(new IfElseStatement(condition, branch.Detach(), otherwise));
                 return true;
             }
         }
@@ -788,7 +788,7 @@ internal static class ControlFlow
     // or a negated literal.
     private static bool IsConstant(Expression e)
         => e is PrimitiveExpression or NullReferenceExpression
-           || e is IdentifierExpression id && ICSharpCode.Decompiler.CSharp.AnnotationExtensions.GetSymbol(id) is ICSharpCode.Decompiler.TypeSystem.IField { IsStatic: true } or ICSharpCode.Decompiler.TypeSystem.IField { IsConst: true } or ICSharpCode.Decompiler.TypeSystem.IProperty { IsStatic: true }
+           || e is IdentifierExpression id && id.GetSymbol() is ICSharpCode.Decompiler.TypeSystem.IField { IsStatic: true } or ICSharpCode.Decompiler.TypeSystem.IField { IsConst: true } or ICSharpCode.Decompiler.TypeSystem.IProperty { IsStatic: true }
            || e is MemberReferenceExpression { Target: TypeReferenceExpression }
            || e is InvocationExpression { Target: IdentifierExpression { Identifier: "tableNum" or "classNum" or "fieldNum" or "enumNum" } }
            || e is UnaryOperatorExpression { Operator: UnaryOperatorType.Minus, Expression: PrimitiveExpression };
@@ -826,7 +826,7 @@ internal static class ControlFlow
         {
             // Cloned, because the statements are taken from the original `if`s, which are still in
             // the tree at this point.
-            var body = (Statement)statement.Clone();
+            var body = statement.Clone();
             foreach (var goTo in body.DescendantsAndSelf.OfType<GotoStatement>().Where(g => g.Label == exit && !g.Ancestors.Any(a => a is WhileStatement or DoWhileStatement or ForStatement or ForeachStatement or SwitchStatement)).ToList())
                 goTo.ReplaceWith(new BreakStatement());
             section.Statements.Add(body);

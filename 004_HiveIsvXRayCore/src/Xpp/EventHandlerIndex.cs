@@ -75,40 +75,40 @@ public sealed class EventHandlerIndex
         {
             case "FormControlEventHandler" when Find("formControlName", first!) is { } r:
             {
-                var a = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
+                var arguments = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
                 // The compiled arguments after the first are moved into the new list; Detach
                 // unlinks each from its old parent so the node can be reattached.
-                a.Add(Call("formControlStr", r["formName"], r["formControlName"])); a.AddRange(compiled.Skip(1).Select(Detached));
-                return a;
+                arguments.Add(Call("formControlStr", r["formName"], r["formControlName"])); arguments.AddRange(compiled.Skip(1).Select(Detached));
+                return arguments;
             }
             // Rows that carry a field name belong to data-field handlers; excluding them keeps a
             // data-source attribute from picking up a field row for the same data source.
             case "FormDataSourceEventHandler" when Find("formDataSourceName", first!, r => !r.ContainsKey("formDataFieldName")) is { } r:
             {
-                var a = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
-                a.Add(Call("formDataSourceStr", r["formName"], r["formDataSourceName"])); a.AddRange(compiled.Skip(1).Select(Detached));
-                return a;
+                var arguments = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
+                arguments.Add(Call("formDataSourceStr", r["formName"], r["formDataSourceName"])); arguments.AddRange(compiled.Skip(1).Select(Detached));
+                return arguments;
             }
             // Matches the field name exactly or as the last dotted segment, so "DataSource.Field"
             // finds a row whose formDataFieldName is "Field". The row must also carry formName and
             // formDataSourceName, or the indexer throws.
             case "FormDataFieldEventHandler" when first != null && records.FirstOrDefault(r => r.TryGetValue("formDataFieldName", out var f) && (first.Equals(f, StringComparison.OrdinalIgnoreCase) || first.EndsWith("." + f, StringComparison.OrdinalIgnoreCase))) is { } r:
             {
-                var a = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
-                a.Add(Call("formDataFieldStr", r["formName"], r["formDataSourceName"], r["formDataFieldName"])); a.AddRange(compiled.Skip(1).Select(Detached));
-                return a;
+                var arguments = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
+                arguments.Add(Call("formDataFieldStr", r["formName"], r["formDataSourceName"], r["formDataFieldName"])); arguments.AddRange(compiled.Skip(1).Select(Detached));
+                return arguments;
             }
             case "FormEventHandler" when Find("formName", first!, r => r.ContainsKey("formEventType")) is { } r:
             {
-                var a = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
-                a.Add(Call("formStr", r["formName"])); a.AddRange(compiled.Skip(1).Select(Detached));
-                return a;
+                var arguments = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
+                arguments.Add(Call("formStr", r["formName"])); arguments.AddRange(compiled.Skip(1).Select(Detached));
+                return arguments;
             }
             case "DataEventHandler" when Find("tableName", first!) is { } r:
             {
-                var a = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
-                a.Add(Call("tableStr", r["tableName"])); a.AddRange(compiled.Skip(1).Select(Detached));
-                return a;
+                var arguments = new List<ICSharpCode.Decompiler.CSharp.Syntax.Expression>();
+                arguments.Add(Call("tableStr", r["tableName"])); arguments.AddRange(compiled.Skip(1).Select(Detached));
+                return arguments;
             }
             // Unlike the other cases, the delegate owner and method come from the row, not the
             // compiled arguments, and the two rebuilt calls replace the whole argument list.
@@ -119,13 +119,13 @@ public sealed class EventHandlerIndex
                     // SubscribesTo always names a delegate; pre- and post-handlers name a method
                     // whose function depends on the owner kind, with methodStr for any other or
                     // missing type id.
-                    var delegateFunc = name == "SubscribesTo" ? "delegateStr" : type switch { "TableTypeId" => "tableMethodStr", "FormTypeId" => "formMethodStr", _ => "methodStr" };
+                    var memberFunction = name == "SubscribesTo" ? "delegateStr" : type switch { "TableTypeId" => "tableMethodStr", "FormTypeId" => "formMethodStr", _ => "methodStr" };
                     // delegateElementName is the class (or table/form) that owns the delegate.
-                    var delegateValue = d["delegateElementName"];
+                    var delegateOwner = d["delegateElementName"];
                     return new[]
                     {
-                        Call(type switch { "TableTypeId" => "tableStr", "FormTypeId" => "formStr", _ => "classStr" }, delegateValue),
-                        Call(delegateFunc, delegateValue, d["delegateMethodName"])
+                        Call(type switch { "TableTypeId" => "tableStr", "FormTypeId" => "formStr", _ => "classStr" }, delegateOwner),
+                        Call(memberFunction, delegateOwner, d["delegateMethodName"])
                     };
                 }
                 break;
@@ -142,7 +142,7 @@ public sealed class EventHandlerIndex
 
     private static ICSharpCode.Decompiler.CSharp.Syntax.InvocationExpression Call(string function, params string[] names) =>
         new(new ICSharpCode.Decompiler.CSharp.Syntax.IdentifierExpression(function),
-            names.Select(n => (ICSharpCode.Decompiler.CSharp.Syntax.Expression)new ICSharpCode.Decompiler.CSharp.Syntax.IdentifierExpression(n)));
+            names.Select(n => new ICSharpCode.Decompiler.CSharp.Syntax.IdentifierExpression(n)));
 
     private readonly Dictionary<string, List<Dictionary<string, string>>> handlers = new(StringComparer.OrdinalIgnoreCase);
 }

@@ -99,7 +99,7 @@ internal static class ExpressionRewriter
     // methods, position by position; a null slot leaves the argument alone.
     // The first item names the type that must declare the method: null for
     // a free function, empty for any receiver.
-    private static readonly Dictionary<string, (string Enum, string[] Parameters)> KernelEnumParameters = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, (string Owner, string[] Parameters)> KernelEnumParameters = new(StringComparer.Ordinal)
     {
         ["date2Str"] = (null, new[] { null, null, null, null, null, null, null, "DateFlags" }),
         ["num2Str"] = (null, new[] { null, null, null, "DecimalSeparator", "ThousandSeparator" }),
@@ -275,22 +275,22 @@ internal static class ExpressionRewriter
             }
             // A free function needs an unqualified call and a method needs a receiver; a mismatch
             // in either direction is skipped.
-            if (function == null || !KernelEnumParameters.TryGetValue(function, out var parameters) || (parameters.Enum == null) != (owner == null))
+            if (function == null || !KernelEnumParameters.TryGetValue(function, out var entry) || (entry.Owner == null) != (owner == null))
                 continue;
-            if (parameters.Enum is { Length: > 0 } scoped)
+            if (entry.Owner is { Length: > 0 } requiredOwner)
             {
                 var type = owner.GetResolveResult()?.Type;
                 // An owner whose type does not resolve is accepted; only a known type that neither
                 // is nor derives from the named type rules the call out.
-                if (type is { Kind: not TypeKind.Unknown } && type.Name != scoped && !type.GetAllBaseTypes().Any(t => t.Name == scoped))
+                if (type is { Kind: not TypeKind.Unknown } && type.Name != requiredOwner && !type.GetAllBaseTypes().Any(t => t.Name == requiredOwner))
                     continue;
             }
             var arguments = invocation.Arguments.ToList();
             // Arguments past the table's entries, or table entries past the arguments, are
             // ignored.
-            for (var position = 0; position < arguments.Count && position < parameters.Parameters.Length; position++)
+            for (var position = 0; position < arguments.Count && position < entry.Parameters.Length; position++)
             {
-                var enumName = parameters.Parameters[position];
+                var enumName = entry.Parameters[position];
                 if (enumName == null || arguments[position] is not PrimitiveExpression { Value: int or long })
                     continue;
                 // For `num2Str` only the value 99 is spelled out.
@@ -355,9 +355,9 @@ internal static class ExpressionRewriter
         if (e is MemberReferenceExpression { Target: TypeReferenceExpression { Type: var valuesType } } enumMember &&
             TypeName(valuesType) is { } values && values.EndsWith("_Values", StringComparison.Ordinal) &&
             !enums.IsEnum(values[..^"_Values".Length]) &&
-            EnumOfExtension(values[..^"_Values".Length], enums) is { } extenced)
+            EnumOfExtension(values[..^"_Values".Length], enums) is { } baseEnum)
         {
-            return new MemberReferenceExpression(new TypeReferenceExpression(new SimpleType(extenced)), enumMember.MemberName);
+            return new MemberReferenceExpression(new TypeReferenceExpression(new SimpleType(baseEnum)), enumMember.MemberName);
         }
 
         if (e is not InvocationExpression call)
@@ -368,14 +368,14 @@ internal static class ExpressionRewriter
             return table.Target.Detach();
 
         // Everything below only applies to static calls on a named type.
-        if (call.Target is not MemberReferenceExpression { Target: TypeReferenceExpression ownerType } callT)
+        if (call.Target is not MemberReferenceExpression { Target: TypeReferenceExpression ownerType } target)
             return null;
-        var owner2 = TypeName(ownerType.Type);
+        var owner = TypeName(ownerType.Type);
         var args = call.Arguments.ToList();
 
         // `MakeCoCNextCall("method", ..., args)` is the `next method(args)`
         // of a chain-of-command wrapper.
-        if (callT.MemberName == "MakeCoCNextCall" && args.Count >= 2 && args[0] is PrimitiveExpression { Value: string nextMethod })
+        if (target.MemberName == "MakeCoCNextCall" && args.Count >= 2 && args[0] is PrimitiveExpression { Value: string nextMethod })
         {
             // The first two arguments are the method name and one more value; only the rest are
             // the call's own arguments.
@@ -386,11 +386,11 @@ internal static class ExpressionRewriter
 
         // A thrown exception number is the member of the Exception enum; any
         // other value is thrown as it is.
-        if (owner2 == "XppExceptions" && callT.MemberName == "Throw" && args.Count == 1)
+        if (owner == "XppExceptions" && target.MemberName == "Throw" && args.Count == 1)
         {
             // A code the Exception enum does not name is thrown as the raw argument.
-            return args[0].Unwrap() is PrimitiveExpression { Value: int code } && enums.Member("Exception", code) is { } exceptions
-                ? new MemberReferenceExpression(new TypeReferenceExpression(new SimpleType("Exception")), exceptions)
+            return args[0].Unwrap() is PrimitiveExpression { Value: int code } && enums.Member("Exception", code) is { } exceptionMember
+                ? new MemberReferenceExpression(new TypeReferenceExpression(new SimpleType("Exception")), exceptionMember)
                 : args[0].Detach();
         }
 
@@ -398,17 +398,16 @@ internal static class ExpressionRewriter
         // `new QueryRun(queryStr(Name))`; otherwise it is made from the
         // arguments, and an `Args` built around nothing but a query is that
         // query.
-        if (owner2 == "ReflectionCallHelper" && callT.MemberName == "MakeNewQueryRunObj" && args.Count == 2 &&
+        if (owner == "ReflectionCallHelper" && target.MemberName == "MakeNewQueryRunObj" && args.Count == 2 &&
             args[0].Unwrap() is PrimitiveExpression { Value: string queryName })
         {
             // An empty name or a non-null second argument means the run is built from that
             // argument, not from the name.
             if (queryName.Length == 0 || args[1].Unwrap() is not NullReferenceExpression)
             {
-                var types = new SimpleType("QueryRun");
                 // An `Args` with exactly two arguments whose first is null is unwrapped to its
                 // second; anything else is passed as it stands.
-                return new ObjectCreateExpression(types, args[1].Unwrap() is ObjectCreateExpression { Arguments: { Count: 2 } } packed && TypeName(packed.Type) == "Args" &&
+                return new ObjectCreateExpression(new SimpleType("QueryRun"), args[1].Unwrap() is ObjectCreateExpression { Arguments: { Count: 2 } } packed && TypeName(packed.Type) == "Args" &&
                     packed.Arguments.First().Unwrap() is NullReferenceExpression
                     ? packed.Arguments.Last().Detach() : args[1].Detach());
             }
@@ -416,24 +415,24 @@ internal static class ExpressionRewriter
         }
 
         // Calls into the current type are left for the `this` rules below.
-        if (owner2 != currentType && callT.MemberName != "__GetExtensionFromHost__")
+        if (owner != currentType && target.MemberName != "__GetExtensionFromHost__")
         {
-            if (enums.IsExtensionMethod(owner2, callT.MemberName) && args.Count > 0)
+            if (enums.IsExtensionMethod(owner, target.MemberName) && args.Count > 0)
             {
-                return new InvocationExpression(new MemberReferenceExpression(args[0].Detach(), callT.MemberName), args.Skip(1).Select(a => a.Detach()));
+                return new InvocationExpression(new MemberReferenceExpression(args[0].Detach(), target.MemberName), args.Skip(1).Select(a => a.Detach()));
             }
             // A static method of an extension class is called on the type
             // the class extends.
-            if (enums.ExtendedType(owner2) is { } extended && extended.All(c => char.IsLetterOrDigit(c) || c == '_'))
+            if (enums.ExtendedType(owner) is { } extended && extended.All(c => char.IsLetterOrDigit(c) || c == '_'))
             {
-                return new InvocationExpression(new MemberReferenceExpression(new TypeReferenceExpression(new SimpleType(extended)), callT.MemberName), args.Select(a => a.Detach()));
+                return new InvocationExpression(new MemberReferenceExpression(new TypeReferenceExpression(new SimpleType(extended)), target.MemberName), args.Select(a => a.Detach()));
             }
         }
         // An extension method resolved by the type system is moved onto its first argument as the
         // receiver.
-        if (owner2 != currentType && args.Count > 0 && call.GetSymbol() is IMethod { IsExtensionMethod: true, IsStatic: true })
+        if (owner != currentType && args.Count > 0 && call.GetSymbol() is IMethod { IsExtensionMethod: true, IsStatic: true })
         {
-            return new InvocationExpression(new MemberReferenceExpression(args[0].Detach(), callT.MemberName), args.Skip(1).Select(a => a.Detach()));
+            return new InvocationExpression(new MemberReferenceExpression(args[0].Detach(), target.MemberName), args.Skip(1).Select(a => a.Detach()));
         }
         // A static method declared on an `[ExtensionOf]` class is called on
         // the type it extends.
@@ -441,21 +440,21 @@ internal static class ExpressionRewriter
             && method.DeclaringTypeDefinition is { } declaring
             && ExtendedType(declaring) is { } extendedType)
         {
-            return new InvocationExpression(new MemberReferenceExpression(new TypeReferenceExpression(new SimpleType(extendedType)), callT.MemberName),
+            return new InvocationExpression(new MemberReferenceExpression(new TypeReferenceExpression(new SimpleType(extendedType)), target.MemberName),
                 args.Select(a => a.Detach()));
         }
         // A call on `this` inside an extension class, or of an extension
         // method, is an instance call on `this`.
-        if (owner2 == currentType && args.Count > 0 && args[0].Unwrap() is ThisReferenceExpression
+        if (owner == currentType && args.Count > 0 && args[0].Unwrap() is ThisReferenceExpression
             && (currentType.EndsWith("_Extension", StringComparison.Ordinal) ||
                 call.GetSymbol() is IMethod { IsExtensionMethod: true }))
         {
-            return new InvocationExpression(new MemberReferenceExpression(new ThisReferenceExpression(), callT.MemberName), args.Skip(1).Select(a => a.Detach()));
+            return new InvocationExpression(new MemberReferenceExpression(new ThisReferenceExpression(), target.MemberName), args.Skip(1).Select(a => a.Detach()));
         }
-        if (owner2 == "Guid" && callT.MemberName == "NewGuid" && args.Count == 0)
+        if (owner == "Guid" && target.MemberName == "NewGuid" && args.Count == 0)
             return new InvocationExpression(new IdentifierExpression("newGuid"));
-        if (owner2 is "PredefinedFunctions" or "Global")
-            return NameToId(callT.MemberName, args, enums);
+        if (owner is "PredefinedFunctions" or "Global")
+            return NameToId(target.MemberName, args, enums);
         return null;
     }
 
@@ -676,19 +675,19 @@ internal static class ExpressionRewriter
         {
             // The name becomes an identifier only when it is a valid one and `design()` takes no
             // arguments.
-            if (!design.Arguments.Any() && call.Arguments.Count == 1 && call.Arguments.First() is PrimitiveExpression { Value: string handle } && IsIdentifier(handle))
-                return new IdentifierExpression(handle);
+            if (!design.Arguments.Any() && call.Arguments.Count == 1 && call.Arguments.First() is PrimitiveExpression { Value: string controlName } && IsIdentifier(controlName))
+                return new IdentifierExpression(controlName);
         }
         // `buffer.getFieldValue("Field")` and `buffer.setFieldValue("Field", value)` are the field read and written.
-        if (call.Target is MemberReferenceExpression { MemberName: "getFieldValue" or "setFieldValue" } get && get.Target != null)
+        if (call.Target is MemberReferenceExpression { MemberName: "getFieldValue" or "setFieldValue" } fieldAccess && fieldAccess.Target != null)
         {
             // Only a literal field name that is a valid identifier becomes member access.
             if (call.Arguments.First() is PrimitiveExpression { Value: string field } && IsIdentifier(field))
             {
-                if (get.MemberName == "getFieldValue" && call.Arguments.Count == 1)
-                    return new MemberReferenceExpression(get.Target.Detach(), field);
-                if (get.MemberName == "setFieldValue" && call.Arguments.Count == 2 && call.Parent is ExpressionStatement)
-                    return new AssignmentExpression(new MemberReferenceExpression(get.Target.Detach(), field), call.Arguments.Last().Detach());
+                if (fieldAccess.MemberName == "getFieldValue" && call.Arguments.Count == 1)
+                    return new MemberReferenceExpression(fieldAccess.Target.Detach(), field);
+                if (fieldAccess.MemberName == "setFieldValue" && call.Arguments.Count == 2 && call.Parent is ExpressionStatement)
+                    return new AssignmentExpression(new MemberReferenceExpression(fieldAccess.Target.Detach(), field), call.Arguments.Last().Detach());
             }
         }
         // In a form extension, `dataSource("Table")` is the data source `Table_ds`.
@@ -713,12 +712,12 @@ internal static class ExpressionRewriter
         }
 
         // A backquoted name called bare is a member of this object.
-        if (call.Target is IdentifierExpression { Identifier: var pointer } bare && pointer.StartsWith('`'))
-            bare.ReplaceWith(new MemberReferenceExpression(new ThisReferenceExpression(), pointer));
+        if (call.Target is IdentifierExpression { Identifier: var backquoted } bare && backquoted.StartsWith('`'))
+            bare.ReplaceWith(new MemberReferenceExpression(new ThisReferenceExpression(), backquoted));
 
         var args = call.Arguments.ToList();
         if (call.Target is MemberReferenceExpression { MemberName: { } memberName, Target: { } reference } &&
-            !(reference is TypeReferenceExpression) &&
+            reference is not TypeReferenceExpression &&
             memberName.Equals("MakeReflectionCall", StringComparison.OrdinalIgnoreCase) &&
             args.Count >= 1 && args[0] is PrimitiveExpression { Value: string reflectionMethod })
         {
@@ -734,14 +733,14 @@ internal static class ExpressionRewriter
                 return new InvocationExpression(new MemberReferenceExpression(reference.Detach(), reflectionMethod), reflectionArguments.Select(a => a.Detach()));
             }
         }
-        if (call.Target is MemberReferenceExpression { Target: TypeReferenceExpression helperType } target2)
+        if (call.Target is MemberReferenceExpression { Target: TypeReferenceExpression helperType } helperTarget)
         {
-            var owner2 = TypeName(helperType.Type);
-            var methodName = target2.MemberName;
+            var helper = TypeName(helperType.Type);
+            var methodName = helperTarget.MemberName;
             // The engine's operator helpers are the operators they implement.
-            if (BinaryHelpers.TryGetValue(owner2 + "." + methodName, out var binary) && args.Count == 2)
+            if (BinaryHelpers.TryGetValue(helper + "." + methodName, out var binary) && args.Count == 2)
                 return new BinaryOperatorExpression(args[0].Detach(), binary, args[1].Detach());
-            switch (owner2)
+            switch (helper)
             {
                 case "UnaryMinusHelper":
                     if (args.Count == 1)
@@ -750,7 +749,7 @@ internal static class ExpressionRewriter
                 case "CastHelper":
                     // A map-backed record's method is called under the type the X++ cast named.
                     if (methodName == "CastCommon" && args.Count == 3 && args[1] is MemberReferenceExpression { MemberName: "TargetIsMap" } &&
-                        target2.TypeArguments.FirstOrDefault() is { } typeArg &&
+                        helperTarget.TypeArguments.FirstOrDefault() is { } typeArg &&
                         call.Parent is MemberReferenceExpression { Parent: InvocationExpression } mapMethodAccess && mapMethodAccess.Target == call)
                     {
                         // The annotation sits on the member access that uses the cast, so the
@@ -823,34 +822,34 @@ internal static class ExpressionRewriter
             return new InvocationExpression(new MemberReferenceExpression(lateCall.Target.Detach(), late[1..]), lateArgs.Select(a => a.Detach()));
         }
 
-        if (call.Target is MemberReferenceExpression { MemberName: "VerifyKernelClass" } admin && !args.Any())
-            return admin.Target.Detach();
+        if (call.Target is MemberReferenceExpression { MemberName: "VerifyKernelClass" } verifyCall && !args.Any())
+            return verifyCall.Target.Detach();
 
         // `x.GetMapTable()` is the record itself.
         if (call.Target is MemberReferenceExpression { MemberName: "GetMapTable" } hostCall && !args.Any())
             return hostCall.Target.Detach();
 
         // A call on `base` is `super(...)`.
-        if (call.Target is MemberReferenceExpression { Target: BaseReferenceExpression } memberCall)
+        if (call.Target is MemberReferenceExpression { Target: BaseReferenceExpression })
             return new InvocationExpression(new IdentifierExpression("super"), args.Select(a => a.Detach()));
 
         // An extension method called by bare name with `this` as its first argument is an instance call on `this`.
-        if (call.Target is IdentifierExpression name && call.GetSymbol() is IMethod { IsExtensionMethod: true } extension && args.Count > 0 && args.First() is ThisReferenceExpression)
+        if (call.Target is IdentifierExpression name && call.GetSymbol() is IMethod { IsExtensionMethod: true } && args.Count > 0 && args.First() is ThisReferenceExpression)
             return new InvocationExpression(new MemberReferenceExpression(new ThisReferenceExpression(), name.Identifier), args.Skip(1).Select(a => a.Detach()));
 
         // Field access by name on a record of a known table.
-        if (call.Target is MemberReferenceExpression { MemberName: "getFieldValue" } get2 && args.Count == 1 &&
-            IsConcreteBuffer(get2.Target) &&
+        if (call.Target is MemberReferenceExpression { MemberName: "getFieldValue" } getter && args.Count == 1 &&
+            IsConcreteBuffer(getter.Target) &&
             args.First() is PrimitiveExpression { Value: string fieldName } && IsIdentifier(fieldName))
         {
-            return new MemberReferenceExpression(get2.Target.Detach(), fieldName);
+            return new MemberReferenceExpression(getter.Target.Detach(), fieldName);
         }
         if (call.Target is MemberReferenceExpression { MemberName: "setFieldValue" } set && args.Count == 2 &&
             IsConcreteBuffer(set.Target) &&
-            args.First() is PrimitiveExpression { Value: string fieldName2 } && IsIdentifier(fieldName2) &&
+            args.First() is PrimitiveExpression { Value: string setFieldName } && IsIdentifier(setFieldName) &&
             call.Parent is ExpressionStatement)
         {
-            return new AssignmentExpression(new MemberReferenceExpression(set.Target.Detach(), fieldName2), args.Last().Detach());
+            return new AssignmentExpression(new MemberReferenceExpression(set.Target.Detach(), setFieldName), args.Last().Detach());
         }
 
         // A bare call to a method is qualified: by `this` for an instance
@@ -927,7 +926,7 @@ internal static class ExpressionRewriter
                 {
                     // A static field or property of the current type is
                     // named without its type.
-                    if (member.GetSymbol() is IField { IsStatic: true } or IProperty { IsStatic: true } && !(member.Parent is InvocationExpression))
+                    if (member.GetSymbol() is IField { IsStatic: true } or IProperty { IsStatic: true } && member.Parent is not InvocationExpression)
                         return new IdentifierExpression(member.MemberName).CopyAnnotationsFrom(member);
                 }
                 if (owner == "ContainerHelper" && member.MemberName == "connull")
@@ -980,8 +979,8 @@ internal static class ExpressionRewriter
             var target = name[4..^2];
             // Declared on a class that is not a table, the name refers to a class; otherwise,
             // including an unresolved symbol, to a table.
-            var explicitTable = symbol is IMember { DeclaringTypeDefinition: { Kind: TypeKind.Class } aliened } && !IsTable(aliened);
-            return new InvocationExpression(new IdentifierExpression(explicitTable ? "classNum" : "tableNum"), new IdentifierExpression(target));
+            var isClass = symbol is IMember { DeclaringTypeDefinition: { Kind: TypeKind.Class } declaringClass } && !IsTable(declaringClass);
+            return new InvocationExpression(new IdentifierExpression(isClass ? "classNum" : "tableNum"), new IdentifierExpression(target));
         }
         // E.g. "__k_Name_ID" gives "Name"; "__k_Key_Idx_ID" gives "Key" as an index.
         var member = name[4..^3];

@@ -12,4 +12,4 @@ public sealed record LocalFunction(
     string Closure,
     string Name,
     MethodDeclaration Declaration,
-    IReadOnlyList<(string Type, string Name)> Captured);
+    IReadOnlyList<(string Name, string Type)> Captured);

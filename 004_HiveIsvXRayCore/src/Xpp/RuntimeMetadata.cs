@@ -234,18 +234,18 @@ public sealed class RuntimeMetadata
             }
             // Record offsets in the index are relative to the first byte after the index, so each
             // element's absolute position is this position plus its entry's offset.
-            var base0 = stream.Position;
+            var recordsStart = stream.Position;
             var isForm = file.EndsWith("_AxForm.md", StringComparison.OrdinalIgnoreCase);
             var isExtension = file.EndsWith("_AxTableExtension.md", StringComparison.OrdinalIgnoreCase);
             foreach (var entry in entries)
             {
                 // TryAdd keeps the first file's entry for a name, so whichever file the
                 // enumeration yields first wins across layers.
-                elements.TryAdd(entry.Name, (file, base0 + entry.Offset, entry.Length));
+                elements.TryAdd(entry.Name, (file, recordsStart + entry.Offset, entry.Length));
                 // Forms are also kept in a list, since building the interaction map needs every
                 // form record, not only the ones looked up by name.
                 if (isForm)
-                    forms.Add((entry.Name, (file, base0 + entry.Offset, entry.Length)));
+                    forms.Add((entry.Name, (file, recordsStart + entry.Offset, entry.Length)));
                 else if (isExtension)
                     tableExtensions.Add(entry.Name);
             }

@@ -139,8 +139,8 @@ internal static class SelectBuilder
             }
 
             // InsertInto passes the field list of the inserted fields as its first argument.
-            if (insert && RecordCall(statement, out var built2, out var name2, out var insertInto)
-                && built2 == root && name2 == "InsertInto"
+            if (insert && RecordCall(statement, out var insertBuffer, out var insertCall, out var insertInto)
+                && insertBuffer == root && insertCall == "InsertInto"
                 && insertInto!.Arguments.FirstOrDefault() is { } insertedFrom
                 && XppReconstructor.Unwrap(insertedFrom) is IdentifierExpression targetName
                 && fieldLists.Remove(targetName.Identifier, out var values) && segment.Buffer != root)
@@ -275,42 +275,42 @@ internal static class SelectBuilder
                 return;
             }
 
-            if (statement is VariableDeclarationStatement { Variables: { Count: 1 } } selection)
+            if (statement is VariableDeclarationStatement { Variables: { Count: 1 } } declaration)
             {
-                var direct = selection.Variables.First();
-                if (direct.Initializer is { } initial && BufferKey(initial) is { } originOfSelection
+                var variable = declaration.Variables.First();
+                if (variable.Initializer is { } initial && BufferKey(initial) is { } originOfSelection
                     && aliases.TryGetValue(originOfSelection, out var origin))
                 {
-                    aliases[direct.Name] = origin;
+                    aliases[variable.Name] = origin;
                     continue;
                 }
-                var type = XppReconstructor.TypeName(selection.Type);
+                var type = XppReconstructor.TypeName(declaration.Type);
                 if (type is "FieldList" or "SelectFieldList")
                 {
-                    fieldLists[direct.Name] = new List<(string, int)>();
+                    fieldLists[variable.Name] = new List<(string, int)>();
                     continue;
                 }
 
-                if (direct.Initializer is InvocationExpression { } creator
+                if (variable.Initializer is InvocationExpression { } creator
                     && XppReconstructor.IsStatic(creator, "PredefinedFunctions", "GetFieldQCollection"))
                 {
-                    lists[direct.Name] = new List<(string, string, int)>();
+                    lists[variable.Name] = new List<(string, string, int)>();
                     continue;
                 }
 
                 // This only fires when the Join on this same local is the very next statement. The
                 // cleared initializer leaves a bare declaration, which UseTableName can later
                 // drop.
-                if (direct.Initializer is ObjectCreateExpression { Arguments.Count: 0 }
+                if (variable.Initializer is ObjectCreateExpression { Arguments.Count: 0 }
                     && i + 1 < statements.Count && RecordCall(statements[i + 1], out var reseat, out var joining, out _)
-                    && reseat == direct.Name && joining == "Join")
+                    && reseat == variable.Name && joining == "Join")
                 {
                     // A fresh buffer that is joined right away; the declaration contributes nothing on its own.
-                    aliases[direct.Name] = direct.Name;
-                    segments[direct.Name] = segment;
+                    aliases[variable.Name] = variable.Name;
+                    segments[variable.Name] = segment;
                     // The declaration is taken out of the consumed set, so it survives the rewrite
                     // and still declares the local.
-                    selection.Variables.First().Initializer = null;
+                    declaration.Variables.First().Initializer = null;
                     used.Remove(statement);
                     continue;
                 }
@@ -443,25 +443,25 @@ internal static class SelectBuilder
         // The declaration type is taken as the table name; the declaration is known to exist at
         // this point.
         var table = XppReconstructor.TypeName(declaration.Type)!;
-        foreach (var channel in args.SelectMany(a => a.DescendantsAndSelf.OfType<IdentifierExpression>()).Where(i => i.Identifier == buffer).ToList())
-            channel.Identifier = table;
+        foreach (var reference in args.SelectMany(a => a.DescendantsAndSelf.OfType<IdentifierExpression>()).Where(i => i.Identifier == buffer).ToList())
+            reference.Identifier = table;
         // Segments are rebuilt rather than renamed, with each one copied field by field, including
         // its list contents.
-        foreach (var direct in clause.Segments.Where(s => s.Buffer == buffer).ToList())
+        foreach (var original in clause.Segments.Where(s => s.Buffer == buffer).ToList())
         {
-            var index = clause.Segments.IndexOf(direct);
+            var index = clause.Segments.IndexOf(original);
             clause.Segments[index] = new SelectSegment
             {
                 Buffer = table,
-                Join = direct.Join,
-                Index = direct.Index,
-                IndexHint = direct.IndexHint,
-                Where = direct.Where,
-                CrossCompany = direct.CrossCompany,
-            }; clause.Segments[index].Keywords.AddRange(direct.Keywords);
-            clause.Segments[index].Fields.AddRange(direct.Fields);
-            clause.Segments[index].OrderBy.AddRange(direct.OrderBy);
-            clause.Segments[index].GroupBy.AddRange(direct.GroupBy);
+                Join = original.Join,
+                Index = original.Index,
+                IndexHint = original.IndexHint,
+                Where = original.Where,
+                CrossCompany = original.CrossCompany,
+            }; clause.Segments[index].Keywords.AddRange(original.Keywords);
+            clause.Segments[index].Fields.AddRange(original.Fields);
+            clause.Segments[index].OrderBy.AddRange(original.OrderBy);
+            clause.Segments[index].GroupBy.AddRange(original.GroupBy);
         }
     }
 
@@ -549,8 +549,8 @@ internal static class SelectBuilder
             if (constructor == "newNotNode" && arguments.Count == 1)
                 return new UnaryOperatorExpression(UnaryOperatorType.Not, QueryExpression(arguments[0], aliases, scope));
             if (constructor == "newFieldExpr" && arguments.Count == 2)
-                return BufferKey(arguments[0]) is { } source && aliases.TryGetValue(source, out var ent)
-                    ? new MemberReferenceExpression(new IdentifierExpression(ent), XppReconstructor.IdName(arguments[1]))
+                return BufferKey(arguments[0]) is { } source && aliases.TryGetValue(source, out var owner)
+                    ? new MemberReferenceExpression(new IdentifierExpression(owner), XppReconstructor.IdName(arguments[1]))
                     : new MemberReferenceExpression(XppReconstructor.Unwrap(arguments[0]).Clone(), XppReconstructor.IdName(arguments[1]));
         }
         // A valueNode wraps a constant operand; the operand itself is what the clause shows.
@@ -576,10 +576,10 @@ internal static class SelectBuilder
             || node is InvocationExpression { Target: MemberReferenceExpression { MemberName: "__GetExtensionFromHost__" } or IdentifierExpression { Identifier: "__GetExtensionFromHost__" } };
     }
 
-    private static Expression? Named(Expression @field, Expression value, Scope scope)
+    private static Expression? Named(Expression field, Expression value, Scope scope)
     {
         if (XppReconstructor.Unwrap(value) is not PrimitiveExpression { Value: int number }
-            || XppReconstructor.Unwrap(@field) is not InvocationExpression { Target: MemberReferenceExpression { MemberName: "newFieldExpr" }, Arguments.Count: 2 } fieldExpression)
+            || XppReconstructor.Unwrap(field) is not InvocationExpression { Target: MemberReferenceExpression { MemberName: "newFieldExpr" }, Arguments.Count: 2 } fieldExpression)
             return null;
         var column = XppReconstructor.Unwrap(fieldExpression.Arguments.Last());
         // A column given as Type.Field names its table; a bare column is taken as belonging to the

@@ -111,7 +111,7 @@ public static partial class XppReconstructor
             }
 
             //locals
-            foreach (var (name, type) in locals.Where(l => l.Closure == closureType).SelectMany(l => l.Captured).DistinctBy(c => c.Item1))
+            foreach (var (name, type) in locals.Where(l => l.Closure == closureType).SelectMany(l => l.Captured).DistinctBy(c => c.Name))
             {
                 // Parameters are skipped because they are already declared by the signature, and
                 // "_IsDefaultSet" flags are skipped because DefaultValues handles them;
