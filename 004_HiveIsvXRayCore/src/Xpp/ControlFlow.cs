@@ -5,7 +5,7 @@ namespace Hive.IsvXRay.Core.Xpp;
 // Making the control flow explicit: turn the decompiler's GOTOs back into the structured code they stand for.
 internal static class ControlFlow
 {
-    public static void Run(BlockStatement body, IReadOnlyList<(int Start, int End)>? lines = null)
+    public static void Run(BlockStatement body, IReadOnlyList<(int Offset, int Line)>? lines = null)
     {
         var changed = false;
         // Runs at most 50 passes, so rewrites that keep undoing each other cannot loop forever. It
@@ -28,7 +28,7 @@ internal static class ControlFlow
 
     // `if (c) { ...; return; } else { rest }` as the last statement of its block is `if (c) { ...; return; } rest`: the else's statements move out
     // behind the `if`.
-    private static void ElseAfterReturn(BlockStatement body, IReadOnlyList<(int Start, int End)>? lines)
+    private static void ElseAfterReturn(BlockStatement body, IReadOnlyList<(int Offset, int Line)>? lines)
     {
         bool merged;
         do
@@ -66,7 +66,7 @@ internal static class ControlFlow
     }
 
     // Whether the else's code starts after the branch's code has ended, with at least two lines in between.
-    private static bool WrittenElse(BlockStatement then, BlockStatement otherwise, IReadOnlyList<(int Start, int End)>? lines)
+    private static bool WrittenElse(BlockStatement then, BlockStatement otherwise, IReadOnlyList<(int Offset, int Line)>? lines)
     {
         // With two or fewer entries, no gap of two lines can be shown, so the else is treated as
         // not written apart.
@@ -84,7 +84,7 @@ internal static class ControlFlow
         // Example: the branch's code ends at 0x20 and the else's code starts at 0x40. Two entries
         // starting at 0x24 and 0x30, each with `End > 0`, count as two lines in between, so the
         // else is kept.
-        return elseStart > thenEnd && lines.Count(l => l.Start >= thenEnd && l.Start < elseStart && l.End > 0) >= 2;
+        return elseStart > thenEnd && lines.Count(l => l.Offset >= thenEnd && l.Offset < elseStart && l.Line > 0) >= 2;
     }
 
     // Sinking `return` statements into the jumps that lead to them.
@@ -487,7 +487,7 @@ internal static class ControlFlow
     }
 
     // A chain of `if`s comparing one value against constants is a `switch`.
-    private static bool Switches(BlockStatement body, IReadOnlyList<(int Start, int End)>? lines)
+    private static bool Switches(BlockStatement body, IReadOnlyList<(int Offset, int Line)>? lines)
     {
         foreach (var block in body.DescendantsAndSelf.OfType<BlockStatement>().ToList())
         {
@@ -504,7 +504,7 @@ internal static class ControlFlow
     }
 
     // Lays the chain that starts at `statements[start]` out as a switch on `subject`, if it reads as one.
-    private static bool TrySwitch(List<Statement> statements, int start, Expression subject, IReadOnlyList<(int Start, int End)>? lines)
+    private static bool TrySwitch(List<Statement> statements, int start, Expression subject, IReadOnlyList<(int Offset, int Line)>? lines)
     {
         // The chain's one exit label, if it has jumps: the chain runs up to it.
         var exits = statements[start].Descendants.OfType<GotoStatement>().Select(g => g.Label).Distinct().ToList();
@@ -628,7 +628,7 @@ internal static class ControlFlow
     }
 
     // Whether the tests stand on ascending lines with other lines between each two of them: separate `if`s written one after the other, not a switch.
-    private static bool InterleavedBodies(List<IfElseStatement> tests, IReadOnlyList<(int Start, int End)>? lines)
+    private static bool InterleavedBodies(List<IfElseStatement> tests, IReadOnlyList<(int Offset, int Line)>? lines)
     {
         if (lines == null || lines.Count <= 1 || tests.Count < 2)
             return false;
@@ -642,20 +642,20 @@ internal static class ControlFlow
             var first = starts.Min();
             // Takes the last entry whose start is at or before the offset, which relies on the
             // entries being ordered by start.
-            var line = lines.LastOrDefault(l => l.Start <= first);
-            if (line.End <= 0)
+            var line = lines.LastOrDefault(l => l.Offset <= first);
+            if (line.Line <= 0)
                 return false;
-            placed.Add((first, line.End));
+            placed.Add((first, line.Line));
         }
         placed = placed.OrderBy(p => p.Offset).ToList();
         // Example: tests at offsets 0x10 and 0x40 on lines 5 and 9 are interleaved if some entry
         // starts between the two offsets with a line between 5 and 9.
         return placed.Zip(placed.Skip(1)).All(pair => pair.First.Line < pair.Second.Line
-            && lines.Any(l => l.Start > pair.First.Offset && l.Start < pair.Second.Offset && l.End > pair.First.Line && l.End < pair.Second.Line));
+            && lines.Any(l => l.Offset > pair.First.Offset && l.Offset < pair.Second.Offset && l.Line > pair.First.Line && l.Line < pair.Second.Line));
     }
 
     // On how many distinct lines the comparisons of a test's condition stand.
-    private static int ComparisonLines(IfElseStatement test, IReadOnlyList<(int Start, int End)>? lines)
+    private static int ComparisonLines(IfElseStatement test, IReadOnlyList<(int Offset, int Line)>? lines)
     {
         if (lines == null || lines.Count <= 1)
             return 0;
@@ -666,7 +666,7 @@ internal static class ControlFlow
             .Select(b => b.Right.DescendantsAndSelf.SelectMany(n => n.Annotations.OfType<ICSharpCode.Decompiler.IL.ILInstruction>())
                 .SelectMany(i => i.ILRanges).Where(r => !r.IsEmpty).Select(r => r.Start).DefaultIfEmpty(-1).Min())
             .Where(start => start >= 0)
-            .Select(start => lines.LastOrDefault(l => l.Start <= start).End)
+            .Select(start => lines.LastOrDefault(l => l.Offset <= start).Line)
             .Where(line => line > 0)
             .Distinct()
             .Count();

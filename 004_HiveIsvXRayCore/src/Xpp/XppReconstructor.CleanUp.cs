@@ -19,7 +19,7 @@ public static partial class XppReconstructor
     /// and never read. This only happens when the returned expression maps to decompiled code whose line is
     /// known and is not the first one, and when at least two distinct source lines follow it.
     /// </summary>
-    static void ReturnedLocals(BlockStatement body, IReadOnlyList<(int StartLine, int EndLine)>? lines)
+    static void ReturnedLocals(BlockStatement body, IReadOnlyList<(int Offset, int Line)>? lines)
     {
         if (lines is not { Count: > 2 }) return;
         ReturnStatement? ret = body.Descendants.OfType<ReturnStatement>().LastOrDefault(r => r.Expression is not null);
@@ -28,22 +28,22 @@ public static partial class XppReconstructor
         // code can be matched to the line table.
         List<Interval> ranges = ret.Expression.DescendantsAndSelf.SelectMany(e => e.Annotations.OfType<ILInstruction>()).SelectMany(i => i.ILRanges).Where(r => !r.IsEmpty).ToList();
         if (ranges.Count == 0) return;   // hand-built tree: nothing was decompiled, nothing to refine
-        int lineStart = ranges.Min(r => r.Start), lineEnd = ranges.Max(r => r.End);
+        int startOffset = ranges.Min(r => r.Start), endOffset = ranges.Max(r => r.End);
         // The last line entry starting at or before the expression's first offset; a missing entry
-        // yields EndLine 0 and is rejected below.
-        int startLine = lines.LastOrDefault(l => l.StartLine <= lineStart).EndLine;
+        // yields Line 0 and is rejected below.
+        int startLine = lines.LastOrDefault(l => l.Offset <= startOffset).Line;
         if (startLine <= 0
-            || startLine == lines[0].EndLine
-            || lines.Where(l => l.StartLine >= lineEnd && l.EndLine > 0).Select(l => l.EndLine).Distinct().Count() < 2) return;
+            || startLine == lines[0].Line
+            || lines.Where(l => l.Offset >= endOffset && l.Line > 0).Select(l => l.Line).Distinct().Count() < 2) return;
         // Candidates have a single variable, are not generated, and are never referenced by any
         // identifier; exactly one must remain, otherwise no annotation is added.
-        List<string>? storedOnce = body.Descendants.OfType<VariableDeclarationStatement>()
+        List<string>? unreadLocals = body.Descendants.OfType<VariableDeclarationStatement>()
             .Where(d => d.Variables.Count == 1 && d.Variables.First() is { } v
                 && !IsGenerated(v)
                 && body.Descendants.OfType<IdentifierExpression>().All(i => i.Identifier != v.Name))
             .Select(d => d.Variables.First().Name).ToList();   // never read
-        if (storedOnce is null || storedOnce.Count != 1) return;
-        ret.AddAnnotation(new ReturnedLocal(storedOnce[0]));
+        if (unreadLocals is null || unreadLocals.Count != 1) return;
+        ret.AddAnnotation(new ReturnedLocal(unreadLocals[0]));
     }
 
     /// <summary>On a return marked by <see cref="ReturnedLocals"/>, <c>return expr;</c> -> <c>local = expr; return local;</c>, with
@@ -56,13 +56,13 @@ public static partial class XppReconstructor
         {
             ReturnedLocal? returned = ret.Annotation<ReturnedLocal>();
             if (returned is null || ret.Expression is null or IdentifierExpression) continue;
-            if (ret.Parent is not BlockStatement sentence) continue;   // must stand as its own statement to be insertable before/after
+            if (ret.Parent is not BlockStatement block) continue;   // must stand as its own statement to be insertable before/after
             // The name must be free in the body's scope.
             if (body.Descendants.OfType<IdentifierExpression>().Any(i => i.Identifier == returned.Name)
                 || body.Descendants.OfType<VariableInitializer>().Any(v => v.Name == returned.Name)) continue;
             // The expression is detached before it moves into the assignment, since a node can
             // have only one parent.
-            sentence.Statements.InsertBefore(ret, new ExpressionStatement(new AssignmentExpression(
+            block.Statements.InsertBefore(ret, new ExpressionStatement(new AssignmentExpression(
                 new IdentifierExpression(returned.Name), ret.Expression.Detach())));
             ret.Expression = new IdentifierExpression(returned.Name);
             // The declaration goes after the leading run of declarations, or at the very top when
@@ -79,7 +79,7 @@ public static partial class XppReconstructor
     static void KernelDefaults(BlockStatement body)
     {
         foreach (var call in body.Descendants.OfType<InvocationExpression>().ToList())
-          if (call.Target is IdentifierExpression id && KernelOptionalLast.TryGetValue(id.Identifier, out int last) && call.Arguments.Count == last
+          if (call.Target is IdentifierExpression id && KernelOptionalLast.TryGetValue(id.Identifier, out int parameterCount) && call.Arguments.Count == parameterCount
                   && call.Arguments.Last() is PrimitiveExpression { Value: 0 })
             call.Arguments.Last().Remove();
     }
@@ -115,7 +115,7 @@ public static partial class XppReconstructor
     /// <summary><c>X x = default</c> -> <c>X x;</c>, where the initializer is the default of the declared
     /// type, or an enum member <c>T::m</c> whose member is the enum's value 0 -- unless the initializer was written on its own
     /// compilation line.</summary>
-    static void DefaultInitializers(BlockStatement body, IReadOnlyList<(int StartLine, int EndLine)>? lines, EnumIndex enums)
+    static void DefaultInitializers(BlockStatement body, IReadOnlyList<(int Offset, int Line)>? lines, EnumIndex enums)
     {
         // Only top-level declarations of the body are visited; nested blocks keep their
         // initializers.
@@ -130,7 +130,7 @@ public static partial class XppReconstructor
     }
 
     /// <summary>Does the initializer occupy the START of its own variable's first compilation line?</summary>
-    static bool WrittenOnItsLine(VariableInitializer variable, IReadOnlyList<(int StartLine, int EndLine)>? lines)
+    static bool WrittenOnItsLine(VariableInitializer variable, IReadOnlyList<(int Offset, int Line)>? lines)
     {
         // The earliest store carrying IL ranges, ordered by its first non-empty offset, stands for
         // the initializer.
@@ -142,15 +142,15 @@ public static partial class XppReconstructor
         // argument-less call -- is considered; anything else keeps its line untouched.
         if (store.Value is not (LdcI4 { Value: 0 } or LdcI8 { Value: 0L } or LdStr { Value: "" } or LdNull or LdcDecimal or LdcF8 or Call { Arguments.Count: 0 }))
             return false;
-        List<Interval> initRanges = store.ILRanges.Where(r => !r.IsEmpty).ToList();
-        List<Interval> readRanges = store.Value.Descendants.SelectMany(i => i.ILRanges).Where(r => !r.IsEmpty).ToList();
+        List<Interval> storeRanges = store.ILRanges.Where(r => !r.IsEmpty).ToList();
+        List<Interval> valueRanges = store.Value.Descendants.SelectMany(i => i.ILRanges).Where(r => !r.IsEmpty).ToList();
         // The first IL offset is the earlier of the stored value's own offsets and the store's, so
         // a value evaluated before the store still counts as the start.
-        int begin = readRanges.Count > 0 ? Math.Min(readRanges.Min(r => r.Start), initRanges.Min(r => r.Start)) : initRanges.Min(r => r.Start);
-        int end = initRanges.Max(r => r.End);
-        (int StartLine, int EndLine) first = lines.FirstOrDefault(l => l.StartLine == begin), next = lines.FirstOrDefault(l => l.StartLine > begin);
+        int begin = valueRanges.Count > 0 ? Math.Min(valueRanges.Min(r => r.Start), storeRanges.Min(r => r.Start)) : storeRanges.Min(r => r.Start);
+        int end = storeRanges.Max(r => r.End);
+        (int Offset, int Line) first = lines.FirstOrDefault(l => l.Offset == begin), next = lines.FirstOrDefault(l => l.Offset > begin);
         // True only when a line starts exactly at that offset, it is not the method's first line,
         // and either no later line exists or the next line begins where the store ends.
-        return first.EndLine > 0 && first.EndLine != lines[0].EndLine && (next == (0, 0) || next.StartLine == end);
+        return first.Line > 0 && first.Line != lines[0].Line && (next == (0, 0) || next.Offset == end);
     }
 }

@@ -97,14 +97,14 @@ public static partial class XppReconstructor
     /// </summary>
     private static void RemovePrePostGlue(BlockStatement body)
     {
-        foreach (var handler in body.Descendants.OfType<IfElseStatement>().ToList())
+        foreach (var glue in body.Descendants.OfType<IfElseStatement>().ToList())
         {
             // A parent is required because removing an outer glue if also detaches any nested ones
             // still in the snapshot list.
-            if (handler.Parent != null &&
-                handler.Condition.DescendantsAndSelf.OfType<Expression>().Any(IsDelegateField))
+            if (glue.Parent != null &&
+                glue.Condition.DescendantsAndSelf.OfType<Expression>().Any(IsDelegateField))
             {
-                handler.Remove();
+                glue.Remove();
             }
         }
     }
@@ -152,15 +152,15 @@ public static partial class XppReconstructor
                         jump.Remove();
                         changed = true;
                     }
-                    else if (statements[i] is LabelStatement label2 &&
-                        !body.Descendants.OfType<GotoStatement>().Any(g => g.Label == label2.Label))
+                    else if (statements[i] is LabelStatement untargeted &&
+                        !body.Descendants.OfType<GotoStatement>().Any(g => g.Label == untargeted.Label))
                     {
                         // After a return, goto or throw, the statements following an untargeted
                         // label can no longer be reached. They are removed up to the next label,
                         // which may still be a jump target.
                         bool terminated = i > 0 &&
                             statements[i - 1] is (ReturnStatement or GotoStatement or ThrowStatement);
-                        label2.Remove();
+                        untargeted.Remove();
                         for (int j = i + 1; terminated && j < statements.Count && statements[j] is not LabelStatement; j++)
                         {
                             statements[j].Remove();
@@ -322,10 +322,10 @@ public static partial class XppReconstructor
                 setCall.NextSibling is not ExpressionStatement { Expression: AssignmentExpression
                 {
                     Operator: AssignmentOperatorType.Assign,
-                    Right: IdentifierExpression target
+                    Right: IdentifierExpression source
                 } attach } ||
                 cursor.Identifier != acquire.Variables.First().Name ||
-                target.Identifier != cursor.Identifier ||
+                source.Identifier != cursor.Identifier ||
                 body.Descendants.OfType<IdentifierExpression>().Count(i => i.Identifier == cursor.Identifier) != 2)
             {
                 continue;

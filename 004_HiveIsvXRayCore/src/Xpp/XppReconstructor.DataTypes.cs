@@ -127,13 +127,13 @@ public static partial class XppReconstructor
 				values.Add(initial);
 			}
 
-			var tables = values.Select(EdtOf).ToList();
+			var edts = values.Select(EdtOf).ToList();
 			// An empty list means the local is never assigned and is left as string. One value
 			// without an EDT, or two different EDTs, also leave it unchanged.
-			if (tables.Count > 0 && tables.All(t => t is not null) && tables.Distinct(StringComparer.Ordinal).Count() == 1)
+			if (edts.Count > 0 && edts.All(t => t is not null) && edts.Distinct(StringComparer.Ordinal).Count() == 1)
 			{
 				// An EDT takes precedence over a width, and its truncation calls stay in place.
-				declaration.Type = new SimpleType(tables[0]!);
+				declaration.Type = new SimpleType(edts[0]!);
 				continue;
 			}
 

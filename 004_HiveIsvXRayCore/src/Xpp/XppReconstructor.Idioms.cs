@@ -30,19 +30,19 @@ public static partial class XppReconstructor
     {
         // The list is taken up front because removing nodes while walking Descendants would break
         // enumeration.
-        foreach (var stmtIf in body.Descendants.OfType<IfElseStatement>().ToList())
+        foreach (var guard in body.Descendants.OfType<IfElseStatement>().ToList())
         {
             // A guard with an else branch does more than protect the cursor reset, so it stays.
-            if (stmtIf.FalseStatement is not null)
+            if (guard.FalseStatement is not null)
                 continue;
             // The guard renders as 'if (variable == null) { ... }'.
-            if (stmtIf.Condition is not BinaryOperatorExpression { Operator: BinaryOperatorType.Equality } cond
+            if (guard.Condition is not BinaryOperatorExpression { Operator: BinaryOperatorType.Equality } cond
                 || cond.Right is not NullReferenceExpression
                 || cond.Left is not IdentifierExpression)
                 continue;
             // An empty body or one with more than three statements does not match the generated
             // guard shape.
-            if (stmtIf.TrueStatement is not BlockStatement block || block.Statements is null || block.Statements.Count <= 0 || block.Statements.Count > 3)
+            if (guard.TrueStatement is not BlockStatement block || block.Statements is null || block.Statements.Count <= 0 || block.Statements.Count > 3)
                 continue;
             if (!block.Statements.Any(s => s is ExpressionStatement
                 { Expression: InvocationExpression { Target: MemberReferenceExpression { MemberName: "setNullCursor" or "SetNullCursor" } } })
@@ -51,7 +51,7 @@ public static partial class XppReconstructor
                     || (s is ExpressionStatement { Expression: AssignmentExpression or InvocationExpression
                         { Target: MemberReferenceExpression { MemberName: "setNullCursor" or "SetNullCursor" } } })))
                 continue;
-            stmtIf.Remove();
+            guard.Remove();
         }
     }
 
@@ -66,15 +66,15 @@ public static partial class XppReconstructor
     /// </summary>
     private static void ChangeCompanyBlocks(BlockStatement body, bool usings)
     {
-        foreach (var stmtTry in body.Descendants.OfType<TryCatchStatement>().ToList())
+        foreach (var tryStatement in body.Descendants.OfType<TryCatchStatement>().ToList())
         {
             // Only a try with no catch clauses and a one-statement finally can come from a
             // flattened using.
-            if (stmtTry is not { CatchClauses: { Count: 0 }, FinallyBlock: { Statements: { Count: 1 } } })
+            if (tryStatement is not { CatchClauses: { Count: 0 }, FinallyBlock: { Statements: { Count: 1 } } })
                 continue;
-            if (stmtTry.PrevSibling is not VariableDeclarationStatement declaration || declaration.Variables is not { Count: 1 })
+            if (tryStatement.PrevSibling is not VariableDeclarationStatement declaration || declaration.Variables is not { Count: 1 })
                 continue;
-            if (stmtTry.FinallyBlock.Statements.First() is not ExpressionStatement { Expression: var dispose })
+            if (tryStatement.FinallyBlock.Statements.First() is not ExpressionStatement { Expression: var dispose })
                 continue;
             if (!dispose.Descendants.OfType<MemberReferenceExpression>().Any(m => m.MemberName == "Dispose"))
                 continue;
@@ -93,9 +93,9 @@ public static partial class XppReconstructor
                 var scope = new UsingStatement
                 {
                     ResourceAcquisition = new InvocationExpression(new IdentifierExpression("changecompany"), call.Arguments.First().Detach()),
-                    EmbeddedStatement = stmtTry.TryBlock.Detach()
+                    EmbeddedStatement = tryStatement.TryBlock.Detach()
                 };
-                stmtTry.ReplaceWith(scope);
+                tryStatement.ReplaceWith(scope);
                 // changecompany blocks are restored whether or not usings is set; only the general
                 // case depends on it.
                 continue;
@@ -109,7 +109,7 @@ public static partial class XppReconstructor
                 continue;
             var resource = variable.Initializer is { } init && !IsDefault(init) ? init : null;
             if (resource is null
-                && stmtTry.TryBlock.Statements.FirstOrDefault() is ExpressionStatement { Expression: AssignmentExpression { Operator: AssignmentOperatorType.Assign, Left: IdentifierExpression target, Right: var value } } assign
+                && tryStatement.TryBlock.Statements.FirstOrDefault() is ExpressionStatement { Expression: AssignmentExpression { Operator: AssignmentOperatorType.Assign, Left: IdentifierExpression target, Right: var value } } assign
                 && target.Identifier == variable.Name)
             {
                 resource = value.Detach();
@@ -123,7 +123,7 @@ public static partial class XppReconstructor
             declaration.Remove();
             // The declaration node itself becomes the acquisition, giving the form using (var v =
             // expr) with the variable name kept.
-            stmtTry.ReplaceWith(new UsingStatement { ResourceAcquisition = declaration, EmbeddedStatement = stmtTry.TryBlock.Detach() });
+            tryStatement.ReplaceWith(new UsingStatement { ResourceAcquisition = declaration, EmbeddedStatement = tryStatement.TryBlock.Detach() });
         }
     }
 
@@ -133,18 +133,18 @@ public static partial class XppReconstructor
     /// only statement of an else-less <c>if</c> directly inside a loop body,
     /// <c>if (c) { continue; } s1; s2;</c> becomes <c>if (!c) { s1; s2; }</c>.
     /// </summary>
-    private static void UnwrittenContinues(BlockStatement body, IReadOnlyList<(int Line, int Indent)> lines)
+    private static void UnwrittenContinues(BlockStatement body, IReadOnlyList<(int Offset, int Line)> lines)
     {
         // With one ledger line or fewer there is nothing to tell a written continue from a
         // generated one, so the pass does nothing.
         if (lines is null || lines.Count <= 1)
             return;
-        foreach (var con in body.Descendants.OfType<ContinueStatement>().ToList())
+        foreach (var continueStatement in body.Descendants.OfType<ContinueStatement>().ToList())
         {
-            var ranges = con.Annotations.OfType<ILInstruction>().SelectMany(i => i.ILRanges).Where(r => !r.IsEmpty).ToList();
+            var ranges = continueStatement.Annotations.OfType<ILInstruction>().SelectMany(i => i.ILRanges).Where(r => !r.IsEmpty).ToList();
             // A continue whose earliest non-empty IL offset matches a ledger line is kept as
             // written; one with no IL ranges is left alone too.
-            if (ranges.Count != 0 && !lines.Any(l => l.Line == ranges.Min(r => r.Start)))
+            if (ranges.Count != 0 && !lines.Any(l => l.Offset == ranges.Min(r => r.Start)))
             {
                 // Source shape inside a loop body:
                 //   if (cond)
@@ -153,20 +153,20 @@ public static partial class XppReconstructor
                 //   }
                 //   s1;  s2;
                 // re-render as 'if (!cond) { s1; s2; }'.
-                if (con.Parent is BlockStatement loop && loop.Statements is { Count: 1 }
-                    && loop.Parent is IfElseStatement con2 && con2.FalseStatement is null
-                    && con2.Parent is BlockStatement { Parent: WhileStatement or DoWhileStatement or ForStatement or ForeachStatement })
+                if (continueStatement.Parent is BlockStatement thenBlock && thenBlock.Statements is { Count: 1 }
+                    && thenBlock.Parent is IfElseStatement guard && guard.FalseStatement is null
+                    && guard.Parent is BlockStatement { Parent: WhileStatement or DoWhileStatement or ForStatement or ForeachStatement })
                 {
                     // With nothing after the guard, the continue does no work and the guard stays
                     // as it is.
-                    if (con2.NextSibling is not null)
+                    if (guard.NextSibling is not null)
                     {
                         var taken = new BlockStatement();
-                        // Each Detach makes the next statement the new NextSibling of con2, so the
+                        // Each Detach makes the next statement the new NextSibling of the guard, so the
                         // loop drains every following statement in order until none remains.
-                        for (var s = con2.NextSibling as Statement; s is not null; s = con2.NextSibling as Statement)
+                        for (var s = guard.NextSibling as Statement; s is not null; s = guard.NextSibling as Statement)
                             taken.Statements.Add(s.Detach());
-                        con2.ReplaceWith(new IfElseStatement(ControlFlow.Negate(con2.Condition.Detach()), taken));
+                        guard.ReplaceWith(new IfElseStatement(ControlFlow.Negate(guard.Condition.Detach()), taken));
                     }
                 }
             }
@@ -216,11 +216,11 @@ public static partial class XppReconstructor
         {
             if (ret.Parent is not BlockStatement parent)
                 continue;
-            if (ret.Expression is not BinaryOperatorExpression { Operator: BinaryOperatorType.ConditionalOr or BinaryOperatorType.ConditionalAnd, Right: PrimitiveExpression { Value: bool k } } bin)
+            if (ret.Expression is not BinaryOperatorExpression { Operator: BinaryOperatorType.ConditionalOr or BinaryOperatorType.ConditionalAnd, Right: PrimitiveExpression { Value: bool literal } } bin)
                 continue;
             // Only the neutral operand qualifies: true for && and false for ||, e.g. a || true is
             // skipped because it always returns true.
-            if (k != (bin.Operator == BinaryOperatorType.ConditionalAnd))
+            if (literal != (bin.Operator == BinaryOperatorType.ConditionalAnd))
                 continue;
             var first = bin.Left.Detach();
             var isOr = bin.Operator == BinaryOperatorType.ConditionalOr;

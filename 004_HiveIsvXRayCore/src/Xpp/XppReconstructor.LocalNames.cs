@@ -117,14 +117,14 @@ public static partial class XppReconstructor
       declaration.RemoveAnnotations<SwitchSubject>();
       var variable = declaration.Variables.First();
       var uses = declaration.Parent!.Descendants.OfType<IdentifierExpression>().Where(i => i.Identifier == variable.Name).ToList();
-      if (variable.Initializer is { } peeked
-        && IsPure(peeked)
+      if (variable.Initializer is { } initializer
+        && IsPure(initializer)
         && !uses.Any(IsWritten)
-        && !Roots(peeked).Any(root => IsAssignedAfter(body, root, declaration)))
+        && !Roots(initializer).Any(root => IsAssignedAfter(body, root, declaration)))
       {
         // Each use gets its own clone, since one node cannot sit in several places in the tree.
         foreach (var use in uses)
-          use.ReplaceWith(peeked.Clone());
+          use.ReplaceWith(initializer.Clone());
         declaration.Remove();
       }
     }

@@ -23,14 +23,14 @@ public static partial class XppReconstructor
         var types = method.Parameters.Where(p => !string.IsNullOrEmpty(p.Name))
             .ToDictionary(p => p.Name, p => p.Type?.ToString() ?? string.Empty, StringComparer.Ordinal);
         var members = new Dictionary<string, string>(StringComparer.Ordinal);
-        string? fileText = classDeclaration;
+        string? declarationText = classDeclaration;
         // Walks at most eight levels of the extends chain, so a cycle in class declarations or a
         // very deep hierarchy cannot loop forever; an unknown base class ends the walk early.
-        for (int hop = 0; hop < 8 && fileText is not null; hop++)
+        for (int hop = 0; hop < 8 && declarationText is not null; hop++)
         {
             // Comments are stripped first so that commented-out declarations or an extends inside
             // a comment are not picked up as real members or base classes.
-            string code = Regex.Replace(fileText, @"//[^\n]*|/\*.*?\*/", string.Empty, RegexOptions.Singleline);
+            string code = Regex.Replace(declarationText, @"//[^\n]*|/\*.*?\*/", string.Empty, RegexOptions.Singleline);
             foreach (Match m in Regex.Matches(code,
                 @"^\s*(?:(?:public|private|protected|internal|static|const|final)\s+)*(\w+)\s+(\w+(?:\s*,\s*\w+)*)\s*;", RegexOptions.Multiline))
             {
@@ -40,7 +40,7 @@ public static partial class XppReconstructor
                     members.TryAdd(name, m.Groups[1].Value);
             }
             Match ext = Regex.Match(code, @"\bextends\s+(\w+)");
-            fileText = ext.Success ? catalog.Declaration(ext.Groups[1].Value) : null;
+            declarationText = ext.Success ? catalog.Declaration(ext.Groups[1].Value) : null;
         }
         // A local with the same name as a parameter keeps the parameter's type, since TryAdd never
         // overwrites.
@@ -114,10 +114,10 @@ public static partial class XppReconstructor
             {
                 string? table = KnownType(target, types, members, catalog)
                     ?? (target.GetResolveResult()?.Type is { Kind: not TypeKind.Unknown, Name.Length: > 0 } knownType ? knownType.Name : null);
-                string? field = table is null ? null : catalog.FieldType(table, member.MemberName);
+                string? fieldType = table is null ? null : catalog.FieldType(table, member.MemberName);
                 // The field type may be an enum itself or an extended data type that wraps an
                 // enum; both lead to the same enum literal.
-                string? enumType = field is null ? null : enums.IsEnum(field) ? field : catalog.EdtEnum(field);
+                string? enumType = fieldType is null ? null : enums.IsEnum(fieldType) ? fieldType : catalog.EdtEnum(fieldType);
                 // A number with no matching enum member is left as a raw literal.
                 if (enumType is not null && enums.Member(enumType, (int)expr.Value) is { } enumMember)
                     expr.ReplaceWith(new MemberReferenceExpression(new TypeReferenceExpression(new SimpleType(enumType)), enumMember));

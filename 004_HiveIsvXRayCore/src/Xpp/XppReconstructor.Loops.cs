@@ -25,17 +25,17 @@ public static partial class XppReconstructor {
             }
         }
         foreach (var loop in body.Descendants.OfType<WhileStatement>().ToList()) {
-            if (!(loop.Condition is PrimitiveExpression { Value: true })) continue;
+            if (loop.Condition is not PrimitiveExpression { Value: true }) continue;
             if (loop.EmbeddedStatement is not BlockStatement loopBody) continue;
             if (loop.Parent is not BlockStatement parent) continue;
             if (loopBody.Statements.FirstOrDefault() is not IfElseStatement test ||
                 test.FalseStatement != null) continue;
-            if (test.TrueStatement is not BlockStatement next) continue;
+            if (test.TrueStatement is not BlockStatement testBody) continue;
             // The NextRec call may sit anywhere inside the condition, for example under a negation
             // or a comparison.
             if (!test.Condition.DescendantsAndSelf.OfType<MemberReferenceExpression>()
                     .Any(m => m.MemberName == "NextRec")) continue;
-            if (next.Statements.LastOrDefault() is not ContinueStatement ||
+            if (testBody.Statements.LastOrDefault() is not ContinueStatement ||
                 loopBody.Statements.LastOrDefault() is not BreakStatement) continue;
             // The tail is everything between the opening if and the final break. It is the code
             // that runs once the cursor walk ends.
@@ -44,8 +44,8 @@ public static partial class XppReconstructor {
             var exitName = exitReturn?.Expression is IdentifierExpression identifier ? identifier.Identifier : null;
             // Only breaks that leave this loop count as exits. A break bound to a nested loop or
             // switch inside the test's body belongs to that construct, so it is skipped.
-            var exits = next.Descendants.OfType<BreakStatement>().Where(b =>
-                !b.Ancestors.TakeWhile(a => a != next).Any(a => a is WhileStatement or DoWhileStatement
+            var exits = testBody.Descendants.OfType<BreakStatement>().Where(b =>
+                !b.Ancestors.TakeWhile(a => a != testBody).Any(a => a is WhileStatement or DoWhileStatement
                     or ForStatement or ForeachStatement or SwitchStatement)).ToList();
             // A break preceded by a copy of the loop's tail drops that copy; any other break
             // must follow an assignment to the value returned after the loop.
@@ -79,8 +79,8 @@ public static partial class XppReconstructor {
                 fixes.ForEach(step => step());
                 // This removes the continue that closed the test's body. In a plain while loop it
                 // is redundant.
-                next.Statements.Last().Remove();
-                var replacement = new WhileStatement(test.Condition.Detach(), next.Detach());
+                testBody.Statements.Last().Remove();
+                var replacement = new WhileStatement(test.Condition.Detach(), testBody.Detach());
                 loop.ReplaceWith(replacement);
                 Statement after = replacement;
                 // The tail is re-inserted one statement after another behind the new loop, so its
@@ -118,8 +118,8 @@ public static partial class XppReconstructor {
     private static List<Statement>? Preceding(Statement statement, int count) {
         var preceding = new List<Statement>();
         AstNode current = statement.PrevSibling;
-        while (current is Statement step && preceding.Count < count) {
-            preceding.Insert(0, step);
+        while (current is Statement previous && preceding.Count < count) {
+            preceding.Insert(0, previous);
             current = current.PrevSibling;
         }
         return preceding.Count == count ? preceding : null;
@@ -140,15 +140,15 @@ public static partial class XppReconstructor {
             var name = variable.Name;
             // The first statement after the declaration that mentions the temporary must be the
             // if/else that assigns it.
-            var condition = parent.Statements
+            var ifElse = parent.Statements
                 .SkipWhile(s => s != declaration).Skip(1)
                 .FirstOrDefault(s => s.DescendantsAndSelf.OfType<IdentifierExpression>()
                     .Any(i => i.Identifier == name)) as IfElseStatement;
-            if (condition is not { FalseStatement: { } fallback }) continue;
-            var whenTrue = Assigned(condition.TrueStatement, name);
+            if (ifElse is not { FalseStatement: { } fallback }) continue;
+            var whenTrue = Assigned(ifElse.TrueStatement, name);
             var whenFalse = Assigned(fallback, name);
             if (whenTrue is null || whenFalse is null) continue;
-            if (condition.NextSibling is not Statement consumer) continue;
+            if (ifElse.NextSibling is not Statement consumer) continue;
             // A lowering, not the source the compiler started from: the temporary flows
             // straight into the one statement after the test.
             var uses = parent.Descendants.OfType<IdentifierExpression>()
@@ -162,7 +162,7 @@ public static partial class XppReconstructor {
             var onTrue = AsBoolean(whenTrue);
             var onFalse = AsBoolean(whenFalse);
             if (onTrue is null || onFalse is null) continue;
-            var test = condition.Condition.Detach();
+            var test = ifElse.Condition.Detach();
             // A literal on one side turns into a short-circuit operator. For example, "if (c) t =
             // false; else t = f;" becomes "!c && f", and "t = true" becomes "c || f".
             Expression value = (onTrue, onFalse) switch {
@@ -184,7 +184,7 @@ public static partial class XppReconstructor {
             } else {
                 use.ReplaceWith(value);
             }
-            condition.Remove();
+            ifElse.Remove();
             declaration.Remove();
         }
     }

@@ -17,7 +17,7 @@ public static partial class XppReconstructor
         string declaringType,
         IReadOnlyDictionary<string, Expression>? defaults,
         EnumIndex enums,
-        IReadOnlyList<(int Start, int End)>? lines = null)
+        IReadOnlyList<(int Offset, int Line)>? lines = null)
     {
         // Returned locals are recorded first, against the original line spans, before any later
         // pass reshapes the statements they refer to.
@@ -162,11 +162,11 @@ public static partial class XppReconstructor
             StringComparer.Ordinal);
         // Defaults assigned in the body override recorded ones for the same parameter name,
         // because they are written into the dictionary afterwards.
-        var assignments = (body is null
+        var ifStatements = (body is null
             ? null
             : body.Descendants.OfType<IfElseStatement>().ToList())
                 ?? new List<IfElseStatement>();
-        foreach (var statement in assignments)
+        foreach (var statement in ifStatements)
         {
             if (DefaultAssignment(statement) is { } assignment)
             {
@@ -243,8 +243,8 @@ public static partial class XppReconstructor
                 && assignment.Right is InvocationExpression edtCall
                 && IsStatic(edtCall, "EdtHelper", "GetEdtStringTruncated")
                 && edtCall.Arguments.Count == 2
-                && Unwrap(edtCall.Arguments.First()) is IdentifierExpression record
-                && record.Identifier == target.Identifier
+                && Unwrap(edtCall.Arguments.First()) is IdentifierExpression truncated
+                && truncated.Identifier == target.Identifier
                 && edtCall.Arguments.Last() is PrimitiveExpression { Value: string typeName }
                 && method.Parameters.FirstOrDefault(parameter => parameter.Name?.TrimStart('@') == target.Identifier.TrimStart('@')) is { } widened)
             {

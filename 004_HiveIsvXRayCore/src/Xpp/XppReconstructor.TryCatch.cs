@@ -107,9 +107,9 @@ public static partial class XppReconstructor
     {
         // A filterCLRException filter marks a catch of CLR errors. The filter is removed and the
         // clause is later typed as Exception::CLRError.
-        var catchesAnything = clause.Condition is InvocationExpression { } guard
+        var catchesClrError = clause.Condition is InvocationExpression { } guard
                               && IsStatic(guard, "CLRInterop", "filterCLRException");
-        if (catchesAnything)
+        if (catchesClrError)
         {
             clause.Condition = null;
         }
@@ -183,9 +183,9 @@ public static partial class XppReconstructor
                 if (!stmts.Skip(i + 1).TakeWhile(s => s is not ContinueStatement).All(
                         s => s is ExpressionStatement
                         {
-                            Expression: InvocationExpression { } legacy
-                        } && (IsStatic(legacy, "PredefinedFunctions", "truncate_infolog")
-                              || IsStatic(legacy, "PredefinedFunctions", "IncrementRetryCount"))))
+                            Expression: InvocationExpression { } call
+                        } && (IsStatic(call, "PredefinedFunctions", "truncate_infolog")
+                              || IsStatic(call, "PredefinedFunctions", "IncrementRetryCount"))))
                 {
                     continue;
                 }
@@ -198,9 +198,9 @@ public static partial class XppReconstructor
 
                 // Removal starts at the check itself, and the continue then becomes the X++ retry
                 // statement. Only the first match in each block is rewritten.
-                foreach (var legacy in stmts.Skip(i).TakeWhile(s => !ReferenceEquals(s, retry)))
+                foreach (var statement in stmts.Skip(i).TakeWhile(s => !ReferenceEquals(s, retry)))
                 {
-                    legacy.Remove();
+                    statement.Remove();
                 }
                 retry.ReplaceWith(new ExpressionStatement(new IdentifierExpression("retry")));
                 break;
@@ -212,7 +212,7 @@ public static partial class XppReconstructor
         // The type name is read before any rewrite, because the branches below overwrite
         // clause.Type.
         var typeName = clause.Type is null ? null : TypeName(clause.Type);
-        if (catchesAnything)
+        if (catchesClrError)
         {
             clause.Type = new SimpleType("Exception::CLRError");
             clause.VariableName = null;
@@ -250,10 +250,10 @@ public static partial class XppReconstructor
     {
         foreach (var member in body.Descendants.OfType<MemberReferenceExpression>().ToList())
         {
-            var method = member.MemberName ?? string.Empty;
+            var calledName = member.MemberName ?? string.Empty;
             if (member.Parent is not InvocationExpression { Target: var target } invocation
                 || !ReferenceEquals(target, member)
-                || method.Length == 0)
+                || calledName.Length == 0)
             {
                 continue;
             }
@@ -261,19 +261,19 @@ public static partial class XppReconstructor
             var qualifier = Parentheses(member.Target);
             // A cast or base-qualified call to this or base with the method's own name, compared
             // case-insensitively, is emitted as super().
-            var unqualifiedSelfCall = qualifier is CastExpression or BaseReferenceExpression
+            var superCall = qualifier is CastExpression or BaseReferenceExpression
                                       && Unwrap(qualifier) is ThisReferenceExpression or BaseReferenceExpression
-                                      && method.Equals(methodName, StringComparison.OrdinalIgnoreCase);
-            if (unqualifiedSelfCall || methodName == "new" && method == "new"
+                                      && calledName.Equals(methodName, StringComparison.OrdinalIgnoreCase);
+            if (superCall || methodName == "new" && calledName == "new"
                                     && Unwrap(member.Target) is ThisReferenceExpression or BaseReferenceExpression)
             {
                 invocation.ReplaceWith(new InvocationExpression(
                     new IdentifierExpression("super"),
                     invocation.Arguments.Select(a => a.Detach()).ToList()));
             }
-            else if (char.IsUpper(method[0]) && !CompilerGlue.Contains(method))
+            else if (char.IsUpper(calledName[0]) && !CompilerGlue.Contains(calledName))
             {
-                if (KernelMethods.TryGetValue(method, out var mapped))
+                if (KernelMethods.TryGetValue(calledName, out var mapped))
                 {
                     member.MemberName = mapped;
                 }
@@ -290,7 +290,7 @@ public static partial class XppReconstructor
                             continue;
                         }
                     }
-                    member.MemberName = char.ToLowerInvariant(method[0]) + method[1..];
+                    member.MemberName = char.ToLowerInvariant(calledName[0]) + calledName[1..];
                 }
             }
         }
