@@ -38,8 +38,8 @@ public static partial class XppReconstructor
             while (next is ExpressionStatement es && es.Expression is InvocationExpression add
                                                   && IsStatic(add, "PredefinedFunctions", "AddToContainer")
                                                   && add.Arguments.Count == 3
-                                                  && Unwrap(add.Arguments.Last()) is IdentifierExpression isTemp
-                                                  && isTemp.Identifier == temp
+                                                  && Unwrap(add.Arguments.Last()) is IdentifierExpression tempReference
+                                                  && tempReference.Identifier == temp
                                                   && Unwrap(add.Arguments.ElementAt(1)) is PrimitiveExpression ip
                                                   && ip.Value is int i && i < count)
             {
@@ -63,7 +63,7 @@ public static partial class XppReconstructor
             if (statements.Count != count || values.Any(v => v == null) || uses.Count == 0) continue;
 
             var marker = new InvocationExpression(new IdentifierExpression(ContainerMarker),
-                values.Select(v => (Expression)v!.Detach()));
+                values.Select(v => v.Detach()));
             if (uses.Count > 1)
             {
                 // The array is both filled and read (`items[...] == null`, `items.ToArray()`, …):
@@ -101,46 +101,46 @@ public static partial class XppReconstructor
                    && nextDecl.Variables.First() is { Initializer: not null } nextVariable
                    && IsGenerated(nextVariable))
                 nextStore = nextDecl.NextSibling as Statement;
-            var indexes = new Expression?[total];
+            var values = new Expression?[total];
             var storeStatements = new List<Statement>();
             while (nextStore is ExpressionStatement { Expression: AssignmentExpression {Operator: AssignmentOperatorType.Assign} assign }
-                   && assign.Left is IndexerExpression {Target: IdentifierExpression tempIndex, Arguments.Count: 1} indexed
-                   && tempIndex.Identifier == temp
+                   && assign.Left is IndexerExpression {Target: IdentifierExpression indexedTemp, Arguments.Count: 1} indexed
+                   && indexedTemp.Identifier == temp
                    && Unwrap(indexed.Arguments.First()) is PrimitiveExpression ip && ip.Value is int i
-                   && i >= 0 && i < total && indexes[i] == null)
+                   && i >= 0 && i < total && values[i] == null)
             {
-                indexes[i] = assign.Right;
+                values[i] = assign.Right;
                 storeStatements.Add(nextStore);
                 nextStore = nextStore.NextSibling as Statement;
             }
-            var liveStores = block.Descendants.OfType<IdentifierExpression>()
+            var reads = block.Descendants.OfType<IdentifierExpression>()
                 .Where(i => i.Identifier == temp)
                 .Except(storeStatements.SelectMany(a => a.Descendants.OfType<IdentifierExpression>()))
                 .ToList();
             // A null statement means the block ended with no consuming statement; exactly one read
             // must remain besides the stores.
-            if (nextStore == null || indexes.Any(v => v == null) || liveStores is not { Count: 1 }) continue;
-            var liveStore = liveStores[0];
+            if (nextStore == null || values.Any(v => v == null) || reads is not { Count: 1 }) continue;
+            var read = reads[0];
             // That read must sit in the statement right after the stores, so nothing in between
             // can observe the array.
-            if (!nextStore.DescendantsAndSelf.Contains(liveStore)) continue;
+            if (!nextStore.DescendantsAndSelf.Contains(read)) continue;
 
-            Expression call = liveStore;
-            while (call.Parent is CastExpression or ParenthesizedExpression) call = (Expression)call.Parent!;
-            var argsParent = call.Parent switch
+            Expression argument = read;
+            while (argument.Parent is CastExpression or ParenthesizedExpression) argument = (Expression)argument.Parent!;
+            var arguments = argument.Parent switch
             {
                 InvocationExpression invocation => invocation.Arguments,
                 ObjectCreateExpression objectCreate => objectCreate.Arguments,
                 _ => null
             };
             // Only the final argument can be a params array.
-            if (argsParent is null || argsParent.LastOrDefault() != call) continue;
+            if (arguments is null || arguments.LastOrDefault() != argument) continue;
 
             // Remove the temp argument first so the appended values land at the end of the
             // argument list, in index order.
-            call.Remove();
-            foreach (var value in indexes)
-                argsParent.Add(value!.Detach());
+            argument.Remove();
+            foreach (var value in values)
+                arguments.Add(value!.Detach());
             foreach (var a in storeStatements) a.Remove();
             decl.Remove();
         }
@@ -165,11 +165,11 @@ public static partial class XppReconstructor
             if(args is null || args.LastOrDefault() != candidate)
                 continue;
 
-            if (candidate.Initializer?.Elements is { Count: > 0 } initializer)
+            if (candidate.Initializer?.Elements is { Count: > 0 } elements)
             {
                 // Copy the elements first, since detaching them mutates the initializer
                 // collection.
-                var values = initializer.ToList();
+                var values = elements.ToList();
                 // Remove before appending so the spread values end up last, in their original
                 // order.
                 candidate.Remove();

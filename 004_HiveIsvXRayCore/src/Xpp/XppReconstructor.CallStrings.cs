@@ -60,10 +60,10 @@ public static partial class XppReconstructor
             int position = siblings.IndexOf(literal);
             if (position > 0 && Receiver(siblings[position - 1], catalog) is { } holder)
             {
-                MetadataMethod? instance = catalog.Method(holder, value);
-                if (instance is not null)
+                MetadataMethod? namedMethod = catalog.Method(holder, value);
+                if (namedMethod is not null)
                 {
-                    literal.ReplaceWith(Call(instance.IsStatic ? "staticMethodStr" : "methodStr", [holder, value]));
+                    literal.ReplaceWith(Call(namedMethod.IsStatic ? "staticMethodStr" : "methodStr", [holder, value]));
                     continue;
                 }
             }
@@ -71,24 +71,24 @@ public static partial class XppReconstructor
             // Only identifier-shaped text can become a name macro, so strings with spaces or
             // punctuation are left alone.
             if ((char.IsLetter(value[0]) || value[0] == '_') && value.All(c => char.IsLetterOrDigit(c) || c == '_') &&
-                literal.Parent is InvocationExpression { Target: MemberReferenceExpression member } full)
+                literal.Parent is InvocationExpression { Target: MemberReferenceExpression member } invocation)
             {
                 ElementKinds kinds = catalog.Kinds(value);
                 // The key is the call name plus the literal's argument position. The position is
                 // counted by reference, so an equal literal earlier in the list does not change
                 // it.
-                Expression? macro = (member.MemberName, full.Arguments.TakeWhile(a => a != literal).Count()) switch
+                Expression? macro = (member.MemberName, invocation.Arguments.TakeWhile(a => a != literal).Count()) switch
                 {
                     ("addField" or "addFieldValue", 0) when kinds.HasFlag(ElementKinds.Edt) => Call("extendedTypeStr", [value]),
                     ("addField" or "addFieldValue", 0) when kinds.HasFlag(ElementKinds.Enum) || enums.IsEnum(value) => Call("enumStr", [value]),
                     ("getArg" or "existsArg" or "addLookupMethod", 0) => Call("identifierStr", [value]),
                     ("setRangeValue", 0) when kinds.HasFlag(ElementKinds.Table) => Call("tableStr", [value]),
                     ("parmMethodName", 0) when owner is not null && catalog.Method(owner, value) is not null => Call("methodStr", [owner, value]),
-                    ("getDialogField", 1) when ResolvedTypeName(full.Arguments.First()) is { } target && catalog.Method(target, value) is not null => Call("methodStr", [target, value]),
+                    ("getDialogField", 1) when ResolvedTypeName(invocation.Arguments.First()) is { } target && catalog.Method(target, value) is not null => Call("methodStr", [target, value]),
                     ("registerOverrideMethod", 0) when ResolvedTypeName(member.Target) is { } target => Call("methodStr", [target, value]),
-                    ("registerOverrideMethod", 1) when full.Arguments.First() is not PrimitiveExpression && ResolvedTypeName(full.Arguments.ElementAtOrDefault(2)) is { } target && catalog.Method(target, value) is not null => Call("methodStr", [target, value]),
-                    ("cacheAddMethod", 0) when member.Target is IdentifierExpression { Identifier: var pool } && pool.EndsWith("_ds", StringComparison.Ordinal) &&
-                        catalog.Kinds(pool[..^3]).HasFlag(ElementKinds.Table) && catalog.Method(pool[..^3], value) is not null => Call("tableMethodStr", [pool[..^3], value]),
+                    ("registerOverrideMethod", 1) when invocation.Arguments.First() is not PrimitiveExpression && ResolvedTypeName(invocation.Arguments.ElementAtOrDefault(2)) is { } target && catalog.Method(target, value) is not null => Call("methodStr", [target, value]),
+                    ("cacheAddMethod", 0) when member.Target is IdentifierExpression { Identifier: var dataSource } && dataSource.EndsWith("_ds", StringComparison.Ordinal) &&
+                        catalog.Kinds(dataSource[..^3]).HasFlag(ElementKinds.Table) && catalog.Method(dataSource[..^3], value) is not null => Call("tableMethodStr", [dataSource[..^3], value]),
                     _ => null
                 };
                 if (macro is not null)

@@ -13,7 +13,7 @@ public static partial class XppReconstructor
     {
         // Snapshot with ToList because ReplaceWith changes the tree during the loop. Only
         // identifier-shaped literals starting with a letter are considered.
-        foreach (var lit in body.Descendants.OfType<PrimitiveExpression>().Where(p => p.Value is string c && c.Length > 0 && c.All(ch => char.IsLetterOrDigit(ch) || ch == '_') && char.IsLetter(c[0])).ToList())
+        foreach (var lit in body.Descendants.OfType<PrimitiveExpression>().Where(p => p.Value is string text && text.Length > 0 && text.All(ch => char.IsLetterOrDigit(ch) || ch == '_') && char.IsLetter(text[0])).ToList())
         {
             // These calls take control or data source names, not element names; FormStrings
             // handles them.
@@ -24,14 +24,14 @@ public static partial class XppReconstructor
 
             var name = (string)lit.Value!;
             var kinds = catalog.Kinds(name);
-            string? call = null;
+            string? function = null;
 
             // For a MenuFunction whose first argument is this literal, the second argument's
             // member name picks the menu item kind. The catalog must know the name as that kind,
             // otherwise the literal stays.
-            if (lit.Parent is ObjectCreateExpression mf && TypeName(mf.Type) == "MenuFunction" && mf.Arguments.FirstOrDefault() == lit && mf.Arguments.ElementAtOrDefault(1) is MemberReferenceExpression target)
+            if (lit.Parent is ObjectCreateExpression mf && TypeName(mf.Type) == "MenuFunction" && mf.Arguments.FirstOrDefault() == lit && mf.Arguments.ElementAtOrDefault(1) is MemberReferenceExpression menuItemType)
             {
-                call = (target.MemberName, kinds) switch
+                function = (menuItemType.MemberName, kinds) switch
                 {
                     ("Display", var d) when d.HasFlag(ElementKinds.MenuItemDisplay) => "menuItemDisplayStr",
                     ("Action", var a) when a.HasFlag(ElementKinds.MenuItemAction) => "menuItemActionStr",
@@ -44,7 +44,7 @@ public static partial class XppReconstructor
                 // Arm order matters: Form wins over Class. Display, Query and Action apply only
                 // when that is the sole kind. Output applies only when the name is not also a
                 // display item.
-                call = kinds switch
+                function = kinds switch
                 {
                     _ when kinds.HasFlag(ElementKinds.Form) => "formStr",
                     _ when kinds.HasFlag(ElementKinds.Class) => "classStr",
@@ -56,9 +56,9 @@ public static partial class XppReconstructor
                 };
             }
 
-            if (call is not null)
+            if (function is not null)
             {
-                lit.ReplaceWith(Call(call, name));
+                lit.ReplaceWith(Call(function, name));
             }
         }
     }
@@ -83,7 +83,7 @@ public static partial class XppReconstructor
             return;
         }
 
-        var source = anchors[0];
+        var entity = anchors[0];
         foreach (var lit in body.Descendants.OfType<PrimitiveExpression>().Where(p => p.Value is string s && s.Length > 0 && System.Text.RegularExpressions.Regex.IsMatch(s, @"^[A-Za-z_]\w*$")).ToList())
         {
             // The comparand is the other side of == or !=. For a case label it is the switch
@@ -96,7 +96,7 @@ public static partial class XppReconstructor
             };
             if (comparand is not null && IsDataSourceExpression(comparand))
             {
-                lit.ReplaceWith(Call("dataEntityDataSourceStr", source, (string)lit.Value!));
+                lit.ReplaceWith(Call("dataEntityDataSourceStr", entity, (string)lit.Value!));
             }
         }
     }
@@ -107,7 +107,7 @@ public static partial class XppReconstructor
         var forms = FormElementNames(attributes);
         // Forms named in the attributes take precedence over those in the class declaration.
         var anchors = forms.Count > 0 ? forms : FormElementNames(classDeclaration);
-        var refs = body.Descendants.OfType<InvocationExpression>().Where(c => c.Target is MemberReferenceExpression { MemberName: "dataSource" or "controlName" or "actionPaneControlEnabled" } && c.Arguments.Count >= 1 && c.Arguments.First() is PrimitiveExpression { Value: string ds } && ds.Length > 0 && ds.All(ch => char.IsLetterOrDigit(ch) || ch == '_')).ToList();
+        var refs = body.Descendants.OfType<InvocationExpression>().Where(c => c.Target is MemberReferenceExpression { MemberName: "dataSource" or "controlName" or "actionPaneControlEnabled" } && c.Arguments.Count >= 1 && c.Arguments.First() is PrimitiveExpression { Value: string text } && text.Length > 0 && text.All(ch => char.IsLetterOrDigit(ch) || ch == '_')).ToList();
         if (refs.Count == 0)
         {
             return;

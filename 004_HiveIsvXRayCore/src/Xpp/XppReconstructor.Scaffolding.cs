@@ -9,19 +9,19 @@ public static partial class XppReconstructor
         // Unwrap a pure once-guard: if (!__k_xInitialized) { ...; __k_xInitialized = true; } -> ...
         if (body.Statements.Count == 1 &&
             body.Statements.First() is IfElseStatement once && once.FalseStatement is null &&
-            once.Condition is UnaryOperatorExpression { Expression: IdentifierExpression { Identifier: { } f } } &&
-            f.StartsWith("__k_", StringComparison.Ordinal) && f.EndsWith("Initialized", StringComparison.Ordinal) &&
-            once.TrueStatement is BlockStatement once0)
+            once.Condition is UnaryOperatorExpression { Expression: IdentifierExpression { Identifier: { } flagName } } &&
+            flagName.StartsWith("__k_", StringComparison.Ordinal) && flagName.EndsWith("Initialized", StringComparison.Ordinal) &&
+            once.TrueStatement is BlockStatement guardBody)
         {
-            foreach (var s0 in once0.Statements.ToList())
+            foreach (var statement in guardBody.Statements.ToList())
             {
                 // A node can belong to only one parent, so each statement is detached before it is
                 // appended to the outer body.
-                s0.Remove();
+                statement.Remove();
                 // The assignment that sets the once-flag itself is dropped. Every other statement
                 // keeps its order.
-                if (s0 is ExpressionStatement { Expression: AssignmentExpression { Left: IdentifierExpression { Identifier: { } a0 } } } && a0 == f) continue;
-                body.Statements.Add(s0);
+                if (statement is ExpressionStatement { Expression: AssignmentExpression { Left: IdentifierExpression { Identifier: { } assignedName } } } && assignedName == flagName) continue;
+                body.Statements.Add(statement);
             }
             // The guard was the only statement in the body, so appending its contents and then
             // removing it leaves them in their original order.
@@ -39,10 +39,10 @@ public static partial class XppReconstructor
                 // A guard declared outside a block has no statement list to unwrap into, so it is
                 // left unchanged.
                 if (d.Parent is not BlockStatement block) return;
-                var g = d.Variables.First().Name;
+                var guard = d.Variables.First().Name;
                 // g.PushPrefix(x) -> setPrefix(x)
                 body.Descendants.OfType<InvocationExpression>().ToList()
-                    .Where(c => c.Target is MemberReferenceExpression { MemberName: "PushPrefix" } m && m.Target is IdentifierExpression { Identifier: { } ig } && ig == g)
+                    .Where(c => c.Target is MemberReferenceExpression { MemberName: "PushPrefix" } m && m.Target is IdentifierExpression { Identifier: { } receiver } && receiver == guard)
                     .ToList()
                     .ForEach(c => c.ReplaceWith(new InvocationExpression(new IdentifierExpression("setPrefix"), c.Arguments.Select(a => a.Detach()).ToList())));
                 // try/finally { g.Dispose() } -> unwrap in place, or drop only the finally when catch clauses remain
@@ -50,12 +50,12 @@ public static partial class XppReconstructor
                 while (siblingAfterDecl is VariableDeclarationStatement) siblingAfterDecl = siblingAfterDecl.NextSibling;
                 // The finally must hold exactly one statement mentioning the guard, so a finally
                 // doing other work is kept.
-                if (siblingAfterDecl is TryCatchStatement tcs && tcs.FinallyBlock is { Statements: { Count: 1 } } &&
-                    tcs.FinallyBlock.Descendants.OfType<IdentifierExpression>().Any(i => i.Identifier == g))
+                if (siblingAfterDecl is TryCatchStatement tryStatement && tryStatement.FinallyBlock is { Statements: { Count: 1 } } &&
+                    tryStatement.FinallyBlock.Descendants.OfType<IdentifierExpression>().Any(i => i.Identifier == guard))
                 {
                     // Catch clauses still need their try, so only the finally is dropped.
-                    if (tcs.CatchClauses.Count > 0) tcs.FinallyBlock = null;
-                    else { foreach (var st0 in tcs.TryBlock.Statements.ToList()) { st0.Remove(); block.Statements.InsertBefore(tcs, st0); } tcs.Remove(); }
+                    if (tryStatement.CatchClauses.Count > 0) tryStatement.FinallyBlock = null;
+                    else { foreach (var statement in tryStatement.TryBlock.Statements.ToList()) { statement.Remove(); block.Statements.InsertBefore(tryStatement, statement); } tryStatement.Remove(); }
                 }
                 // The declaration is removed even when no matching try/finally follows it.
                 d.Remove();
@@ -117,14 +117,14 @@ public static partial class XppReconstructor
                 var name = d.Variables.First().Name;
                 var values = new Expression[len];
                 var setters = new List<Statement>();
-                AstNode? n = d.NextSibling;
+                AstNode? next = d.NextSibling;
                 // Only setters directly after the declaration are collected. The first statement
                 // that is not an in-range constant-index write ends the run. A repeated index
                 // keeps the later value, but both setters are removed.
-                while (n is ExpressionStatement { Expression: AssignmentExpression a } setter &&
-                       a.Left is IndexerExpression { Target: IdentifierExpression { Identifier: { } v }, Arguments.Count: 1 } ix &&
-                       v == name && Unwrap(ix.Arguments.First()) is PrimitiveExpression { Value: int i } && i < len)
-                { values[i] = a.Right; setters.Add(setter); n = n.NextSibling; }
+                while (next is ExpressionStatement { Expression: AssignmentExpression a } setter &&
+                       a.Left is IndexerExpression { Target: IdentifierExpression { Identifier: { } target }, Arguments.Count: 1 } ix &&
+                       target == name && Unwrap(ix.Arguments.First()) is PrimitiveExpression { Value: int i } && i < len)
+                { values[i] = a.Right; setters.Add(setter); next = next.NextSibling; }
                 // Every plain reference to the array in the enclosing block is counted. Element
                 // writes are excluded, so any other read, alias or reassignment makes the count
                 // differ from one.
@@ -137,11 +137,11 @@ public static partial class XppReconstructor
                 // Spreading is only valid when the array is the call's final argument, as with a
                 // params parameter.
                 if (uses[0].Parent is not InvocationExpression { } inv || inv.Arguments.LastOrDefault() != uses[0]) return;
-                var position = uses[0];
+                var arrayReference = uses[0];
                 // Each value is inserted before the array reference, so they keep index order
                 // ahead of it.
-                foreach (var v in values) inv.Arguments.InsertBefore(position, v.Detach());
-                position.Remove();
+                foreach (var v in values) inv.Arguments.InsertBefore(arrayReference, v.Detach());
+                arrayReference.Remove();
                 foreach (var s in setters) s.Remove();
                 d.Remove();
             });

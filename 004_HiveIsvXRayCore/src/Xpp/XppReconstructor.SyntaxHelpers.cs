@@ -25,16 +25,16 @@ public static partial class XppReconstructor
         foreach (var d in body.Descendants.OfType<VariableDeclarationStatement>().ToList())
         {
             if (d.Variables.Count != 1) continue;
-            var v = d.Variables.First();
-            if (v == null) continue;
-            var init = v.Initializer;
+            var variable = d.Variables.First();
+            if (variable == null) continue;
+            var init = variable.Initializer;
             // A single-variable declaration is removed only when its initializer has no side
             // effects and every use of the name is the left side of a plain assignment statement
             // whose right side also has no side effects. Declarations of several variables are
             // skipped as a whole.
             if (init != null && !IsSideEffectFree(init)) continue;   // an initializer with side effects stays
             // every use must be inside an assignment statement (no read after)
-            var uses = body.Descendants.OfType<IdentifierExpression>().Where(i => i.Identifier == v.Name).ToList();
+            var uses = body.Descendants.OfType<IdentifierExpression>().Where(i => i.Identifier == variable.Name).ToList();
             // Compound assignments such as += also count here, because only the assignment's
             // position is checked, not its operator.
             var lefts = uses.Where(u => u.Parent is AssignmentExpression a && a.Parent is ExpressionStatement && a.Left == u).ToList();
@@ -80,7 +80,7 @@ public static partial class XppReconstructor
             _ => type.ToString() ?? string.Empty
         };
 
-    static Expression Parentheses(Expression expression)
+    static Expression WithoutParentheses(Expression expression)
     {
         while (expression is ParenthesizedExpression parens) expression = parens.Expression;
         return expression;
@@ -190,7 +190,7 @@ public static partial class XppReconstructor
             .Select(m => m.Groups[1].Value).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
     internal static Expression Call(string function, params string[] names)
-        => new InvocationExpression(new IdentifierExpression(function), names.Select(n => (Expression)new IdentifierExpression(n)));
+        => new InvocationExpression(new IdentifierExpression(function), names.Select(n => new IdentifierExpression(n)));
     static string? ClassName(Expression e, ref MacroScope context)   // class name from a catalogued literal or from classStr(X)
     {
         // A string literal counts as a class name only if the catalog lists it with the Class

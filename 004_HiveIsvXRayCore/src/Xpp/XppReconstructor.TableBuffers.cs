@@ -46,11 +46,11 @@ public static partial class XppReconstructor
                     continue;
                 }
 
-                if (cur is ExpressionStatement { Expression: AssignmentExpression { Left: IdentifierExpression resultExpression, Right: var resultInitializer } } && (resultInitializer is ObjectCreateExpression { Arguments.Count: 0 } || Unwrap(resultInitializer) is IdentifierExpression { Identifier: var assignedTempName } && assignedTempName == tempName))
+                if (cur is ExpressionStatement { Expression: AssignmentExpression { Left: IdentifierExpression resultVariable, Right: var resultValue } } && (resultValue is ObjectCreateExpression { Arguments.Count: 0 } || Unwrap(resultValue) is IdentifierExpression { Identifier: var assignedTempName } && assignedTempName == tempName))
                 {
                     // Follows the chain by rebinding to the assigned name, so "t = new X(); r =
                     // t;" ends with tempName set to "r".
-                    tempName = resultExpression.Identifier;
+                    tempName = resultVariable.Identifier;
                     fallbackStatements.Add(cur);
                     continue;
                 }
@@ -70,8 +70,8 @@ public static partial class XppReconstructor
             var type = cast?.Type;
             // Only an assignment to the last tracked temporary counts; if it writes the table
             // itself or another name, the whole if is dropped without a replacement assignment.
-            var resultNode = ifStmt.TrueStatement.Descendants.OfType<AssignmentExpression>().FirstOrDefault(a => a.Right.DescendantsAndSelf.Contains(mapTable) && a.Left is IdentifierExpression);
-            var resultName = resultNode?.Left is IdentifierExpression id && id.Identifier != table && id.Identifier == tempName ? id.Identifier : null;
+            var resultAssignment = ifStmt.TrueStatement.Descendants.OfType<AssignmentExpression>().FirstOrDefault(a => a.Right.DescendantsAndSelf.Contains(mapTable) && a.Left is IdentifierExpression);
+            var resultName = resultAssignment?.Left is IdentifierExpression id && id.Identifier != table && id.Identifier == tempName ? id.Identifier : null;
             var declaration = FindDeclaration(ifStmt, table);
 
             foreach (var statement in fallbackStatements) statement.Remove();
@@ -114,8 +114,8 @@ public static partial class XppReconstructor
 
             // Inlines only a generated variable that is referenced exactly twice, once assigned
             // and once returned, so removing the assignment drops no other use.
-            if (ret.Expression is IdentifierExpression { Identifier: var value } && previous is ExpressionStatement { Expression: AssignmentExpression { Operator: AssignmentOperatorType.Assign, Left: IdentifierExpression { Identifier: var variable }, Right: var rhs } } && variable == value &&
-                body.Descendants.OfType<VariableDeclarationStatement>().FirstOrDefault(d => d.Variables.Any(v => v.Name == value)) is { } declaration && declaration.Variables.All(IsGenerated) && body.Descendants.OfType<IdentifierExpression>().Count(i => i.Identifier == value) == 2)
+            if (ret.Expression is IdentifierExpression { Identifier: var returnedName } && previous is ExpressionStatement { Expression: AssignmentExpression { Operator: AssignmentOperatorType.Assign, Left: IdentifierExpression { Identifier: var assignedName }, Right: var rhs } } && assignedName == returnedName &&
+                body.Descendants.OfType<VariableDeclarationStatement>().FirstOrDefault(d => d.Variables.Any(v => v.Name == returnedName)) is { } declaration && declaration.Variables.All(IsGenerated) && body.Descendants.OfType<IdentifierExpression>().Count(i => i.Identifier == returnedName) == 2)
             {
                 ret.Expression = rhs.Detach();
                 previous.Remove();

@@ -13,7 +13,7 @@ public static partial class XppReconstructor
     /// returns whether anything changed.</summary>
     private static bool InlineTemporariesOnce(BlockStatement body)
     {
-        bool any = false;
+        bool changed = false;
         foreach (var decl in body.Descendants.OfType<VariableDeclarationStatement>().ToList())
         {
             // A declaration marked as a switch subject is left alone, as is one already removed
@@ -40,7 +40,7 @@ public static partial class XppReconstructor
                     // Each use gets its own Clone, because one AST node cannot sit in several
                     // places in the tree.
                     foreach (var use in uses) use.ReplaceWith(initializer.Clone());
-                    decl.Remove(); any = true; continue;
+                    decl.Remove(); changed = true; continue;
                 }
             }
             // An impure initializer may only move if it is evaluated once, so it needs exactly one
@@ -51,7 +51,7 @@ public static partial class XppReconstructor
                 // allowed only here: there is exactly one use and it sits in the very next
                 // statement, so the value is still read once and in the same order.
                 uses[0].ReplaceWith(initializer.Detach());
-                decl.Remove(); any = true; continue;
+                decl.Remove(); changed = true; continue;
             }
             // a pure temporary read only within the next statement, which does not write any of
             // the variables it reads: inline a copy of it at every use
@@ -62,16 +62,16 @@ public static partial class XppReconstructor
                     && !only.Descendants.OfType<IdentifierExpression>().Any(i => IsWritten(i) && Roots(initializer).Contains(i.Identifier)))
                 {
                     foreach (var use in uses) use.ReplaceWith(initializer.Clone());
-                    decl.Remove(); any = true;
+                    decl.Remove(); changed = true;
                 }
             }
         }
-        return any;
+        return changed;
     }
 
     private static bool InlineAssignedTemporaries(BlockStatement body)
     {
-        bool any = false;
+        bool changed = false;
         foreach (var declaration in body.Descendants.OfType<VariableDeclarationStatement>().ToList())
         {
             if (declaration.Parent == null || declaration.Variables.Count != 1)
@@ -97,14 +97,14 @@ public static partial class XppReconstructor
             uses.Single(u => u != writes[0]).ReplaceWith(assignment.Right.Detach());
             assignmentStatement.Remove();
             declaration.Remove();
-            any = true;
+            changed = true;
         }
-        return any;
+        return changed;
     }
 
     private static void RecordConversions(BlockStatement body)
     {
-        int Uses(string name) => body.Descendants.OfType<IdentifierExpression>().Count(by => by.Identifier == name);
+        int Uses(string name) => body.Descendants.OfType<IdentifierExpression>().Count(i => i.Identifier == name);
 
         foreach (BlockStatement block in body.DescendantsAndSelf.OfType<BlockStatement>().ToList())
         {

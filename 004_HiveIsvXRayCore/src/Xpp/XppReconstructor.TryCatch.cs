@@ -258,7 +258,7 @@ public static partial class XppReconstructor
                 continue;
             }
 
-            var qualifier = Parentheses(member.Target);
+            var qualifier = WithoutParentheses(member.Target);
             // A cast or base-qualified call to this or base with the method's own name, compared
             // case-insensitively, is emitted as super().
             var superCall = qualifier is CastExpression or BaseReferenceExpression
