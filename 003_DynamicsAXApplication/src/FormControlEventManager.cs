@@ -9,7 +9,7 @@ namespace Dynamics.AX.Application
         /// <summary>
         /// The body is empty; the form, control, event type and handler are all ignored.
         /// </summary>
-        public static void Subscribe(string form, string formControl, FormControlEventType eventType, FormControlEventHandler eventProvider)
+        public static void Subscribe(string form, string formControl, FormControlEventType eventType, FormControlEventHandler eventHandler)
         {
         }
     }

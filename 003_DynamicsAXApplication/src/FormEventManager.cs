@@ -9,7 +9,7 @@ namespace Dynamics.AX.Application
         /// <summary>
         /// The body is empty; the handler passed in is neither stored nor invoked.
         /// </summary>
-        public static void Subscribe(string form, FormEventType eventType, FormEventHandler eventProvider)
+        public static void Subscribe(string form, FormEventType eventType, FormEventHandler eventHandler)
         {
         }
     }
