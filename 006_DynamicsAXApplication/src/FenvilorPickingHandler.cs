@@ -12,7 +12,7 @@ namespace Dynamics.AX.Application
     [ExcludeFromCodeCoverage]
     public class FenvilorPickingHandler
     {
-               /// <summary>
+        /// <summary>
         ///Handles the update of a work line
         /// </summary>
         public static void WHSWorkLine_onUpdated(object sender, object e)
