@@ -1,5 +1,5 @@
 // Stand-in for the platform's own assemblies: only the event types, the attribute and the namespaces that
-// the sample event-handler modules (001, 003, 006) name. The numbers are this stand-in's own.
+// the sample event-handler modules (samples/*.EventHandlersModule) name. The numbers are this stand-in's own.
 using System;
 
 namespace Dynamics.AX.Application
@@ -20,7 +20,7 @@ namespace Dynamics.AX
     }
 }
 
-// Imported by 006; a namespace is only there to import when it holds a type.
+// Imported by Fenvilor.EventHandlersModule; a namespace is only there to import when it holds a type.
 namespace Microsoft.Dynamics.ApplicationPlatform.Core.Events { internal static class Namespace { } }
 namespace Microsoft.Dynamics.ApplicationPlatform.Serialization { internal static class Namespace { } }
 namespace Microsoft.Dynamics.AX.Framework.QueryService.Services { internal static class Namespace { } }
